@@ -926,7 +926,7 @@ namespace GalvaDex.RobloxMode
             if (b != null) found.Add(b);
         }
 
-        internal static int HitSphere(Vector3 center, float radius, float damage, Vector3 force, string hitter, HashSet<EnemyIdentifier> once)
+        internal static int HitSphere(Vector3 center, float radius, float damage, Vector3 force, string hitter, HashSet<EnemyIdentifier> once = null)
         {
             var gc = GC();
             var found = new HashSet<EnemyIdentifier>();

@@ -1,0 +1,25 @@
+// Stand-in for the engine's UnityEvent and UnityAction: runtime listeners only.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public class UnityEvent
+    {
+        List<UnityAction> _listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) { _listeners.Add(call); }
+        public void RemoveListener(UnityAction call) { _listeners.Remove(call); }
+        public void RemoveAllListeners() { _listeners.Clear(); }
+
+        public void Invoke()
+        {
+            foreach (UnityAction a in _listeners.ToArray()) a();
+        }
+
+        // For Instantiate: a cloned component gets its own event with the same listeners (they stand in for
+        // the engine's serialized listeners).
+        internal UnityEvent Clone() => new UnityEvent { _listeners = new List<UnityAction>(_listeners) };
+    }
+}

@@ -1,0 +1,65 @@
+// Boots the plug-in once per process (Harmony patches are global) in a fresh game folder, through the
+// start's host, and offers the host-side steps the tests share.
+using System;
+using System.Diagnostics;
+using System.IO;
+using Example;
+using GalvaDex.RobloxMode;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public sealed class GameFixture
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "robloxmode-tests-" + Guid.NewGuid().ToString("N"));
+
+        public GameFixture()
+        {
+            Host.Boot(Folder);
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+
+    public static class Game
+    {
+        /// <summary>Runs the start's commands in order; returns what the last one printed.</summary>
+        public static string Do(params string[] commands)
+        {
+            string output = "";
+            foreach (string c in commands) output = Host.Do(c);
+            return output;
+        }
+
+        /// <summary>A known state: the slot, the unlock, released buttons, then the scene loaded and run a little.</summary>
+        public static void Start(int slot, string scene, bool unlocked = false, float seconds = 0.6f)
+        {
+            GameHost.Fire1.Up();
+            GameHost.Fire2.Up();
+            GameHost.PunchButton.Up();
+            Time.timeScale = 1f;
+            Plugin.Instance.SaveData.RobloxUnlocked = unlocked;
+            Plugin.Instance.SaveData.Save();
+            Do("slot " + slot, "scene " + scene, "wait " + seconds);
+        }
+
+        /// <summary>Runs the start as its own process in a game folder, feeding it the commands; returns its output.</summary>
+        public static string RunStart(string folder, params string[] commands)
+        {
+            var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" \"{folder}\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
+            };
+            using Process p = Process.Start(psi);
+            foreach (string c in commands) p.StandardInput.WriteLine(c);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+    }
+}
