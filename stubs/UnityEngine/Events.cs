@@ -17,9 +17,5 @@ namespace UnityEngine.Events
         {
             foreach (UnityAction a in _listeners.ToArray()) a();
         }
-
-        // For Instantiate: a cloned component gets its own event with the same listeners (they stand in for
-        // the engine's serialized listeners).
-        internal UnityEvent Clone() => new UnityEvent { _listeners = new List<UnityAction>(_listeners) };
     }
 }
