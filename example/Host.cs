@@ -114,8 +114,8 @@ namespace Example
         // The public fields of the game component on a spawned object.
         static string Fields(GameObject go)
         {
-            Component c = go.GetComponents<Component>().FirstOrDefault(x => x.GetType().Assembly == typeof(GameHost).Assembly)
-                ?? go.GetComponentInChildren<Grenade>(true);
+            Component c = go.GetComponentsInChildren<Component>(true).Where(x => x.GetType().Assembly == typeof(GameHost).Assembly)
+                .OrderByDescending(x => x.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public).Length).FirstOrDefault();
             if (c == null) return "";
             IEnumerable<string> parts = c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public).Select(f =>
             {
