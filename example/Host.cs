@@ -102,12 +102,14 @@ namespace Example
             return sb.ToString().TrimEnd();
         }
 
-        // Camera-space positions of the plug-in's arm hand, so a punch can be followed.
+        // Camera-space positions of the plug-in's arm hand, so a punch can be followed; the Sawed-On saw's state.
         static string Detail(MonoBehaviour b)
         {
             Transform cam = GameHost.Player != null ? CameraController.Instance.transform : null;
             if (b is RobloxArm arm && cam != null && arm.TryGetHandWorld(out Vector3 hand))
                 return $", hand {cam.InverseTransformPoint(hand)}";
+            if (b is RobloxRifle rifle && rifle.IsSaw) return $", saw {(RobloxRifle.SawInHand ? "in hand" : "thrown")}, rev {RobloxRifle.SawRev:0.##}";
+            if (b is ThrownChainsaw saw) return ", " + typeof(ThrownChainsaw).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(saw);
             return "";
         }
 

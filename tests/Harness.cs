@@ -48,9 +48,12 @@ namespace Tests
         }
 
         /// <summary>Runs the start as its own process in a game folder, feeding it the commands; returns its output.</summary>
-        public static string RunStart(string folder, params string[] commands)
+        public static string RunStart(string folder, params string[] commands) => RunStartFrom(AppContext.BaseDirectory, folder, commands);
+
+        /// <summary>The same, from another output folder (a copy with other plug-in data).</summary>
+        public static string RunStartFrom(string bin, string folder, params string[] commands)
         {
-            var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" \"{folder}\"")
+            var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(bin, "Example.dll")}\" \"{folder}\"")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
             };
