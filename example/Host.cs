@@ -102,12 +102,14 @@ namespace Example
             return sb.ToString().TrimEnd();
         }
 
-        // Camera-space positions of the plug-in's arm hand, so a punch can be followed.
+        // Camera-space positions of the plug-in's arm hand, so a punch can be followed; the melee weapon's sounds.
         static string Detail(MonoBehaviour b)
         {
             Transform cam = GameHost.Player != null ? CameraController.Instance.transform : null;
             if (b is RobloxArm arm && cam != null && arm.TryGetHandWorld(out Vector3 hand))
                 return $", hand {cam.InverseTransformPoint(hand)}";
+            if (b is RobloxMelee) return ", sounds: " + string.Join(", ", b.GetComponentsInChildren<AudioSource>().SelectMany(a => a.Played)
+                .GroupBy(c => c.name).Select(g => $"{g.Key} x{g.Count()}"));
             return "";
         }
 

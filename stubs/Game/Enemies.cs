@@ -42,6 +42,7 @@ public class EnemyIdentifier : MonoBehaviour
     public string LastHitter { get; private set; }
     public GameObject LastSourceWeapon { get; private set; }
     public GameObject LastHitObject { get; private set; }
+    public Vector3 LastForce { get; private set; }
 
     public void DeliverDamage(GameObject target, Vector3 force, Vector3 hitPoint, float multiplier, bool tryForExplode, float critMultiplier = 0f,
         GameObject sourceWeapon = null, bool ignoreTotalDamageTakenMultiplier = false, bool fromExplosion = false)
@@ -52,6 +53,7 @@ public class EnemyIdentifier : MonoBehaviour
         LastHitter = hitter;
         LastSourceWeapon = sourceWeapon;
         LastHitObject = target;
+        LastForce = force;
         Enemy en = GetComponent<Enemy>();
         if (en == null) return;
         en.health -= multiplier;
