@@ -102,7 +102,8 @@ namespace Example
             return sb.ToString().TrimEnd();
         }
 
-        // Camera-space positions of the plug-in's arm hand, so a punch can be followed; the Sawed-On saw's state.
+        // Camera-space positions of the plug-in's arm hand, so a punch can be followed; the Sawed-On saw's state;
+        // the melee weapon's sounds.
         static string Detail(MonoBehaviour b)
         {
             Transform cam = GameHost.Player != null ? CameraController.Instance.transform : null;
@@ -110,6 +111,8 @@ namespace Example
                 return $", hand {cam.InverseTransformPoint(hand)}";
             if (b is RobloxRifle rifle && rifle.IsSaw) return $", saw {(RobloxRifle.SawInHand ? "in hand" : "thrown")}, rev {RobloxRifle.SawRev:0.##}";
             if (b is ThrownChainsaw saw) return ", " + typeof(ThrownChainsaw).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(saw);
+            if (b is RobloxMelee) return ", sounds: " + string.Join(", ", b.GetComponentsInChildren<AudioSource>().SelectMany(a => a.Played)
+                .GroupBy(c => c.name).Select(g => $"{g.Key} x{g.Count()}"));
             return "";
         }
 

@@ -50,6 +50,19 @@ namespace Tests
         /// <summary>Runs the start as its own process in a game folder, feeding it the commands; returns its output.</summary>
         public static string RunStart(string folder, params string[] commands) => RunStartFrom(AppContext.BaseDirectory, folder, commands);
 
+        /// <summary>A copy of the output folder (the start, the plug-in and its data), for a run with other plug-in data.</summary>
+        public static string CopyOutput()
+        {
+            string bin = Path.Combine(Path.GetTempPath(), "robloxmode-bin-" + Guid.NewGuid().ToString("N"));
+            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(bin, Path.GetRelativePath(AppContext.BaseDirectory, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            return bin;
+        }
+
         /// <summary>The same, from another output folder (a copy with other plug-in data).</summary>
         public static string RunStartFrom(string bin, string folder, params string[] commands)
         {

@@ -162,16 +162,7 @@ namespace Tests
         // A copy of the output folder (its files, Avatar and Weapons) without the named ShotGun folders.
         static string CopyOutput(params string[] removed)
         {
-            string bin = Path.Combine(Path.GetTempPath(), "robloxmode-bin-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(bin);
-            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory)) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
-            foreach (string dir in new[] { "Avatar", "Weapons" })
-                foreach (string f in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, dir), "*", SearchOption.AllDirectories))
-                {
-                    string to = Path.Combine(bin, Path.GetRelativePath(AppContext.BaseDirectory, f));
-                    Directory.CreateDirectory(Path.GetDirectoryName(to));
-                    File.Copy(f, to);
-                }
+            string bin = Game.CopyOutput();
             foreach (string r in removed) Directory.Delete(Path.Combine(bin, "Weapons", "ShotGun", r), true);
             return bin;
         }
