@@ -90,7 +90,7 @@ namespace Example
                 sb.AppendLine($"player: hp {nm.hp}, pos {nm.transform.position}, vel {nm.rb.velocity}, ground {nm.gc.onGround}");
                 sb.AppendLine("enemies: " + string.Join("; ", GameHost.Enemies.Select(e => e == null ? "gone"
                     : $"{e.name} hp {e.GetComponent<Enemy>().health:0.##} at {e.transform.position}{(e.dead ? " dead" : "")}{(e.Hits > 0 ? $" (hits {e.Hits}, last '{e.LastHitter}')" : "")}")));
-                sb.AppendLine($"weapon: {(GameHost.Guns.currentWeapon != null ? GameHost.Guns.currentWeapon.name : "none")}, arm: {GameHost.CurrentArm.type}");
+                sb.AppendLine($"weapon: {(GameHost.Guns.currentWeapon != null ? GameHost.Guns.currentWeapon.name : "none")}, arm: {GameHost.CurrentArm.type}, rev1charge: {WeaponCharges.Instance.rev1charge:0}");
             }
             foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>())
                 if (b.GetType().Namespace == typeof(Plugin).Namespace && !(b is Plugin) && !(b is RobloxModeRunner))
@@ -108,6 +108,7 @@ namespace Example
             Transform cam = GameHost.Player != null ? CameraController.Instance.transform : null;
             if (b is RobloxArm arm && cam != null && arm.TryGetHandWorld(out Vector3 hand))
                 return $", hand {cam.InverseTransformPoint(hand)}";
+            if (b is ColaSpin) return $", height {b.transform.lossyScale.y:0.##}, turned {b.transform.localEulerAngles}";
             return "";
         }
 

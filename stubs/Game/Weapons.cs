@@ -282,6 +282,15 @@ public class Coin : MonoBehaviour
 {
     public Rigidbody rb;
     public GameObject sourceWeapon;
+
+    // Plain ground friction, as the player's: a landed coin slides to a stop.
+    private void FixedUpdate()
+    {
+        if (rb == null || rb.velocity.y > 0.01f || !Physics.Raycast(transform.position, Vector3.down, 0.2f,
+            LayerMaskDefaults.Get(LMD.Environment), QueryTriggerInteraction.Ignore)) return;
+        Vector3 v = rb.velocity;
+        rb.velocity = new Vector3(v.x * 0.85f, v.y, v.z * 0.85f);
+    }
 }
 
 // A thrown grenade, or a rocket (flies forward at rocketSpeed).
