@@ -90,7 +90,7 @@ namespace Example
                 sb.AppendLine($"player: hp {nm.hp}, pos {nm.transform.position}, vel {nm.rb.velocity}, ground {nm.gc.onGround}");
                 sb.AppendLine("enemies: " + string.Join("; ", GameHost.Enemies.Select(e => e == null ? "gone"
                     : $"{e.name} hp {e.GetComponent<Enemy>().health:0.##} at {e.transform.position}{(e.dead ? " dead" : "")}{(e.Hits > 0 ? $" (hits {e.Hits}, last '{e.LastHitter}')" : "")}")));
-                sb.AppendLine($"weapon: {(GameHost.Guns.currentWeapon != null ? GameHost.Guns.currentWeapon.name : "none")}, arm: {GameHost.CurrentArm.type}");
+                sb.AppendLine($"weapon: {(GameHost.Guns.currentWeapon != null ? GameHost.Guns.currentWeapon.name : "none")}, arm: {GameHost.CurrentArm.type}, rev1charge: {WeaponCharges.Instance.rev1charge:0}");
             }
             foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>())
                 if (b.GetType().Namespace == typeof(Plugin).Namespace && !(b is Plugin) && !(b is RobloxModeRunner))
@@ -103,7 +103,7 @@ namespace Example
         }
 
         // Camera-space positions of the plug-in's arm hand, so a punch can be followed; the Sawed-On saw's state;
-        // the melee weapon's sounds.
+        // the melee weapon's sounds; the cola's size and spin.
         static string Detail(MonoBehaviour b)
         {
             Transform cam = GameHost.Player != null ? CameraController.Instance.transform : null;
@@ -113,6 +113,7 @@ namespace Example
             if (b is ThrownChainsaw saw) return ", " + typeof(ThrownChainsaw).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(saw);
             if (b is RobloxMelee) return ", sounds: " + string.Join(", ", b.GetComponentsInChildren<AudioSource>().SelectMany(a => a.Played)
                 .GroupBy(c => c.name).Select(g => $"{g.Key} x{g.Count()}"));
+            if (b is ColaSpin) return $", height {b.transform.lossyScale.y:0.##}, turned {b.transform.localEulerAngles}";
             return "";
         }
 
