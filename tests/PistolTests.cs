@@ -1,7 +1,6 @@
 // The Roblox pistol (issue 10): TryAttachRevolver and RobloxRevolver.Init on the revolvers, the left-click
 // shot and its intervals, the Fan right click and its blocking reload, and the model fallbacks.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using GalvaDex.RobloxMode;
