@@ -19,7 +19,7 @@ namespace Example
     {
         public const string Help = "commands: scene NAME | changelevel NAME | slot N | menu | select N | delete N | confirm | "
             + "weapon KIND VAR [alt] | arm standard|vf1 | press|hold|release fire1|fire2|punch | key KEY down|up | "
-            + "move X Y Z | look YAW PITCH | wait SECONDS | status";
+            + "move X Y Z | look YAW PITCH | hurt ENEMY AMOUNT | wait SECONDS | status";
 
         public static void Boot(string gameFolder)
         {
@@ -56,6 +56,7 @@ namespace Example
                 case "key": Keyboard.current[Enum.Parse<Key>(w[1], true)].isPressed = w.Length < 3 || w[2] != "up"; break;
                 case "move": GameHost.Teleport(new Vector3(Float(w[1]), Float(w[2]), Float(w[3]))); break;
                 case "look": GameHost.Look(Float(w[1]), Float(w[2])); break;
+                case "hurt": EnemyIdentifier e = GameHost.Enemies[Int(w[1])]; e.DeliverDamage(e.gameObject, Vector3.zero, e.transform.position, Float(w[2]), false); break;
                 case "wait": Engine.Run(Float(w[1])); return "";
                 case "status": return Status();
                 default: return Help;
@@ -102,12 +103,14 @@ namespace Example
             return sb.ToString().TrimEnd();
         }
 
-        // Camera-space positions of the plug-in's arm hand, so a punch can be followed.
+        // Camera-space positions of the plug-in's arm hand, so a punch can be followed; the boss's state.
         static string Detail(MonoBehaviour b)
         {
             Transform cam = GameHost.Player != null ? CameraController.Instance.transform : null;
             if (b is RobloxArm arm && cam != null && arm.TryGetHandWorld(out Vector3 hand))
                 return $", hand {cam.InverseTransformPoint(hand)}";
+            if (b is RobloxBoss14 boss)
+                return $", state {typeof(RobloxBoss14).GetField("_state", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(boss)}, controlling {boss.Controlling}";
             return "";
         }
 

@@ -24,7 +24,8 @@ public class Enemy : MonoBehaviour
     private bool CanBeKnockedBack()
     {
         EnemyIdentifier eid = GetComponent<EnemyIdentifier>();
-        return eid == null || !eid.dead;
+        Rigidbody rb = GetComponent<Rigidbody>();
+        return (eid == null || !eid.dead) && (rb == null || !rb.isKinematic);
     }
 }
 
@@ -236,7 +237,7 @@ public class V2 : MonoBehaviour
     private void DropPickup()
     {
         if (spawnOnDeath == null || spawnOnDeath.activeSelf) return;
-        spawnOnDeath.transform.SetParent(null, true);
+        spawnOnDeath.transform.position = transform.position;
         spawnOnDeath.SetActive(true);
     }
 }

@@ -359,7 +359,7 @@ public static class Scenes
         rev.primaryPrepare = Prefabs.V2Prepare;
         GameObject flash = Shapes.Make("V2 Gun Flash", gun.transform, new Vector3(0f, 0f, 0.4f), Layers.BigEnemies);
         flash.SetActive(false);
-        GameObject pickup = Shapes.Make("Knuckleblaster Pickup", go.transform, Vector3.zero, Layers.Items);
+        GameObject pickup = Shapes.Make("Knuckleblaster Pickup", null, go.transform.position, Layers.Items);
         pickup.SetActive(false);
         Shapes.Block("Knuckleblaster Pickup Model", pickup.transform, Vector3.zero, new Vector3(0.4f, 0.4f, 0.6f), Layers.Items);
 
