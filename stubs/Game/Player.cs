@@ -129,7 +129,7 @@ public class ItemIdentifier : MonoBehaviour
     public ItemType itemType;
 }
 
-// An arm. On the Punch button's performed frame it punches: PunchStart, ActiveStart (parry, pick up),
+// An arm. On the Punch button's performed frame it punches: PunchStart, ActiveStart (parry, pick up or let go),
 // BlastCheck (red arm), ActiveEnd, PunchEnd over 0.35 s. heldAction follows the button's hold.
 public class Punch : MonoBehaviour
 {
@@ -201,7 +201,15 @@ public class Punch : MonoBehaviour
             Parry();
             break;
         }
-        if (holding) return;
+        if (holding)
+        {
+            // A punch while holding lets the item go where it is.
+            heldItem.transform.SetParent(null, true);
+            foreach (Collider c in heldItem.GetComponentsInChildren<Collider>()) c.enabled = true;
+            holding = false;
+            heldItem = null;
+            return;
+        }
         foreach (ItemIdentifier item in FindObjectsOfType<ItemIdentifier>())
         {
             if (Vector3.Distance(item.transform.position, cam.position) > 3f) continue;
