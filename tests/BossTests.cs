@@ -92,8 +92,12 @@ namespace Tests
             Assert.True(v2.Escaping);
             Assert.True(v2.transform.position.z > z + 3f);                      // V2's own escape run
             Assert.Contains("[Boss14] 원작 V2 코드로 넘김 (active=False, escaping=True", Log());
+            // The dropped pickup wears the rocket model (4 studs wide, so 1.6 units), spinning; its own mesh is hidden.
             Assert.True(v2.spawnOnDeath.activeSelf);
-            Assert.All(v2.spawnOnDeath.GetComponentsInChildren<Renderer>(), r => Assert.False(r.forceRenderingOff));
+            Transform skin = v2.spawnOnDeath.transform.Find("RobloxRocketPickup");
+            Assert.NotNull(skin.GetComponent<PickupSpin>());
+            Assert.Equal(1.6f, skin.lossyScale.x * 4f, 3);
+            Assert.All(v2.spawnOnDeath.GetComponentsInChildren<Renderer>(), r => Assert.Equal(!r.transform.IsChildOf(skin), r.forceRenderingOff));
         }
 
         [Fact]

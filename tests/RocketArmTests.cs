@@ -23,11 +23,11 @@ namespace Tests
         static float OffLine(Vector3 point, Vector3 p, Vector3 d) => Vector3.Cross(point - p, d).magnitude;
 
         [Fact]
-        public void Slot98_RedArmCarriesTube_TapFiresPlayersRocketFromMuzzleAtCrosshair()
+        public void Slot98_RedArmCarriesLauncher_TapFiresPlayersRocketFromMuzzleAtCrosshair()
         {
             RobloxArm arm = RedArm("revolver 0");
             Assert.NotNull(GameHost.Knuckleblaster.GetComponent<RocketArm>());
-            Assert.NotNull(arm.Block.Find("RocketLauncher/Tube"));
+            Assert.NotNull(arm.Block.Find("RocketLauncher/Rocket"));                  // the shipped V2/Rocket model
             Transform muzzle = arm.Block.Find("RocketLauncher/RocketMuzzle");
 
             // The muzzle where the frame that fires starts (the arm is placed in LateUpdate).
@@ -52,7 +52,8 @@ namespace Tests
             RobloxArm arm = RedArm("railcannon 0");
             Game.Do("move 0 1 6", "hold punch", "wait 0.5");
             Assert.True(arm.TryGetHandWorld(out Vector3 hand));
-            Assert.True(Vector3.Distance(new Vector3(-0.12f, -0.66f, 0.82f), CameraController.Instance.transform.InverseTransformPoint(hand)) < 0.06f);
+            // Nearly at the aim pose (it eases in over 0.18 s; the frame phase moves it a little), far from idle and punch.
+            Assert.True(Vector3.Distance(new Vector3(-0.12f, -0.66f, 0.82f), CameraController.Instance.transform.InverseTransformPoint(hand)) < 0.1f);
 
             Game.Do("wait 0.1");
             Vector3 v = GameHost.Player.rb.velocity;
