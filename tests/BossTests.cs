@@ -12,9 +12,8 @@ namespace Tests
     [Collection("game")]
     public class BossTests
     {
-        static string Log() => File.ReadAllText(Path.Combine(GameFixture.Folder, "BepInEx", "LogOutput.log"));
 
-        static int Count(string text) => Regex.Matches(Log(), Regex.Escape(text)).Count;
+        static int Count(string text) => Regex.Matches(Game.Log(), Regex.Escape(text)).Count;
 
         static string State() => Regex.Match(Game.Do("status"), @"RobloxBoss14 on V2 .*, state (\w+)").Groups[1].Value;
 
@@ -70,7 +69,7 @@ namespace Tests
             Game.Do("press punch", "wait 0.1");
             Assert.Equal(parries + 1, GameHost.Parries);
             Assert.Equal("Stunned", State());
-            Assert.Contains("[Boss14] 검 베기 패리당함 → 기절", Log());
+            Assert.Contains("[Boss14] 검 베기 패리당함 → 기절", Game.Log());
             Game.Do("wait 0.9");
             Assert.Equal("Stunned", State());
             Game.Do("wait 0.2");
@@ -91,7 +90,7 @@ namespace Tests
             Assert.False(en.parryable);
             Assert.True(v2.Escaping);
             Assert.True(v2.transform.position.z > z + 3f);                      // V2's own escape run
-            Assert.Contains("[Boss14] 원작 V2 코드로 넘김 (active=False, escaping=True", Log());
+            Assert.Contains("[Boss14] 원작 V2 코드로 넘김 (active=False, escaping=True", Game.Log());
             // The dropped pickup wears the rocket model (4 studs wide, so 1.6 units), spinning; its own mesh is hidden.
             Assert.True(v2.spawnOnDeath.activeSelf);
             Transform skin = v2.spawnOnDeath.transform.Find("RobloxRocketPickup");

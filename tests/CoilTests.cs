@@ -11,7 +11,6 @@ namespace Tests
     [Collection("game")]
     public class CoilTests
     {
-        static string Log() => File.ReadAllText(Path.Combine(GameFixture.Folder, "BepInEx", "LogOutput.log"));
 
         static Transform Cam => CameraController.Instance.transform;
 
@@ -84,7 +83,7 @@ namespace Tests
             Game.Do("weapon railcannon 1", "wait 0.2", "press fire1", "wait 1");
             Assert.Null(stray.GetComponent<GravityFloat>());
             Assert.Equal(1f, stray.transform.position.y, 2);
-            Assert.Contains("'Enemy Stray' 은 넉백이 안 되는 적", Log());
+            Assert.Contains("'Enemy Stray' 은 넉백이 안 되는 적", Game.Log());
 
             // The harpoon gone early: a short hop lands with no fall damage.
             Game.Start(98, "Level 1-1");

@@ -47,6 +47,16 @@ namespace Tests
             Do("slot " + slot, "scene " + scene, "wait " + seconds);
         }
 
+        /// <summary>The plug-in's log so far (the loader writes it to the game folder).</summary>
+        public static string Log() => File.ReadAllText(Path.Combine(GameFixture.Folder, "BepInEx", "LogOutput.log"));
+
+        /// <summary>Runs frames until done holds, at most `frames`; fails if it never does.</summary>
+        public static void Until(Func<bool> done, int frames = 400)
+        {
+            for (int i = 0; i < frames && !done(); i++) Engine.Frame();
+            Assert.True(done());
+        }
+
         /// <summary>Runs the start as its own process in a game folder, feeding it the commands; returns its output.</summary>
         public static string RunStart(string folder, params string[] commands) => RunStartFrom(AppContext.BaseDirectory, folder, commands);
 

@@ -85,7 +85,7 @@ namespace Tests
             Plugin p = Plugin.Instance;
             p.LockMessageTime.Value = 9f;
             Assert.Equal(4f, p.LockMessageTime.Value);
-            Assert.Contains("설정 변경 막음 (LevelLock.MessageTime)", File.ReadAllText(Path.Combine(GameFixture.Folder, "BepInEx", "LogOutput.log")));
+            Assert.Contains("설정 변경 막음 (LevelLock.MessageTime)", Game.Log());
             p.Config[p.UnlockItemHeight.Definition].BoxedValue = 3f;
             Assert.Equal(1.2f, p.UnlockItemHeight.Value);
 

@@ -26,12 +26,6 @@ namespace Tests
         static string AmmoText() => GUI.LastPass.Select(d => d.Text).LastOrDefault(t => t != null && (t.EndsWith(" / 30") || t == "RELOADING..."));
         static Transform Cam => CameraController.Instance.transform;
 
-        static void Until(Func<bool> done, int frames = 400)
-        {
-            for (int i = 0; i < frames && !done(); i++) Engine.Frame();
-            Assert.True(done());
-        }
-
         [Fact]
         public void HoldFire1_FiresBeamsAndCountsMagazineDown()
         {
@@ -103,7 +97,7 @@ namespace Tests
             Game.Start(98, "Level 1-1");
             Draw(0);
             Game.Do("hold fire1");
-            Until(() => AmmoText() == "RELOADING...");
+            Game.Until(() => AmmoText() == "RELOADING...");
             Assert.Equal(30, Count("RevolverBeam"));
 
             Game.Do("press fire2", "wait 1");

@@ -26,12 +26,6 @@ namespace Tests
         static GameObject HeldSaw => RobloxArm.ActiveArm.Block.Find("HeldChainsaw").gameObject;
         static EnemyIdentifier Stray => GameHost.Enemies[1];
 
-        static void Until(Func<bool> done, int frames = 300)
-        {
-            for (int i = 0; i < frames && !done(); i++) Engine.Frame();
-            Assert.True(done());
-        }
-
         [Fact]
         public void HoldRightClick_RevsArmSaw_GrindsEnemiesAhead()
         {
@@ -61,18 +55,18 @@ namespace Tests
             Assert.False(RobloxRifle.SawInHand);
             Assert.False(HeldSaw.activeInHierarchy);
 
-            Until(() => State(saw) != "Out");
+            Game.Until(() => State(saw) != "Out");
             Assert.Equal("Grind", State(saw));
             Vector3 at = saw.transform.position;
             Game.Do("wait 0.5");
             Assert.Equal(at, saw.transform.position);
-            Until(() => State(saw) == "Back");
+            Game.Until(() => State(saw) == "Back");
             Assert.InRange(Stray.Hits, 7, 8);
             Assert.Equal(0.4f * Stray.Hits, Stray.DamageTaken, 3);
             Assert.Equal("chainsawzone", Stray.LastHitter);
             Assert.Same(sg, Stray.LastSourceWeapon);
 
-            Until(() => saw == null);
+            Game.Until(() => saw == null);
             Assert.True(RobloxRifle.SawInHand);
             Assert.True(HeldSaw.activeInHierarchy);
             Game.Do("hold fire2", "wait 1.4");
@@ -90,18 +84,18 @@ namespace Tests
             Game.Do("look 180 0", "hold fire2", "wait 0.1", "release fire2");
             ThrownChainsaw saw = Saw;
             // Returning but still far: the punch leaves it alone.
-            Until(() => State(saw) == "Back");
+            Game.Until(() => State(saw) == "Back");
             Game.Do("press punch", "wait 0.06");
             Assert.True(Vector3.Distance(saw.transform.position, cam.position) > 6f);
             Assert.Equal("Back", State(saw));
-            Until(() => saw == null);
+            Game.Until(() => saw == null);
 
             Game.Do("wait 1.6", "hold fire2", "wait 0.1", "release fire2");
             saw = Saw;
-            Until(() => State(saw) == "Back" && Vector3.Distance(saw.transform.position, cam.position) < 10f);
+            Game.Until(() => State(saw) == "Back" && Vector3.Distance(saw.transform.position, cam.position) < 10f);
             Game.Do("look 0 0", "press punch");
-            Until(() => State(saw) == "Out");
-            Until(() => State(saw) == "Back");
+            Game.Until(() => State(saw) == "Out");
+            Game.Until(() => State(saw) == "Back");
             Assert.InRange(Stray.Hits, 7, 8);
             Assert.Equal(0.6f * Stray.Hits, Stray.DamageTaken, 3);
             Assert.Same(sg, Stray.LastSourceWeapon);
