@@ -1,6 +1,5 @@
 // The 1-4 boss job in slot 98: RobloxBoss14 takes over V2 after its intro and attacks the player; a parried
 // slash stuns it; at knockOutHealth V2's own code takes back over; a normal slot keeps V2 as it is.
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using GalvaDex.RobloxMode;
@@ -12,7 +11,6 @@ namespace Tests
     [Collection("game")]
     public class BossTests
     {
-
         static int Count(string text) => Regex.Matches(Game.Log(), Regex.Escape(text)).Count;
 
         static string State() => Regex.Match(Game.Do("status"), @"RobloxBoss14 on V2 .*, state (\w+)").Groups[1].Value;

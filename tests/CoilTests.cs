@@ -1,6 +1,5 @@
 // The railcannon job in slot 98: the Roblox coil on the Rig3 arm, its charge glow and shot answer (recoil,
 // spring, bolt or streaks), and the Gravity Coil's float with fall damage on landing.
-using System.IO;
 using System.Linq;
 using GalvaDex.RobloxMode;
 using UnityEngine;
@@ -11,7 +10,6 @@ namespace Tests
     [Collection("game")]
     public class CoilTests
     {
-
         static Transform Cam => CameraController.Instance.transform;
 
         static CoilFx[] Effects() => Object.FindObjectsOfType<CoilFx>();
