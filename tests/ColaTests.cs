@@ -12,10 +12,6 @@ namespace Tests
     {
         static GameObject Weapon => GameHost.Guns.currentWeapon;
 
-        static Transform Part(GameObject w, string name) => w.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-
-        static int Beams() => GameHost.Spawned.Count(g => g.name.StartsWith("RevolverBeam"));
-
         static float Gap(Color a, Color b) => Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) + Mathf.Abs(a.a - b.a);
 
         [Fact]
@@ -57,7 +53,7 @@ namespace Tests
         {
             Game.Start(98, "Level 1-1");
             Game.Do("weapon revolver 1", "wait 0.5");
-            GameObject oldMag = Part(Weapon, "MagOld").gameObject, newMag = Part(Weapon, "MagNew").gameObject;
+            GameObject oldMag = Game.Part(Weapon, "MagOld").gameObject, newMag = Game.Part(Weapon, "MagNew").gameObject;
             WeaponCharges.Instance.rev1charge = 150f;
             Game.Do("press fire2", "wait 0.3");
             Assert.True(oldMag.activeSelf);
@@ -68,7 +64,7 @@ namespace Tests
 
             // The 0.9 s reload does not block: the shot goes out and cuts it short.
             Game.Do("press fire1");
-            Assert.Equal(1, Beams());
+            Assert.Equal(1, Game.Beams());
             Game.Do("wait 0.2");
             Assert.False(oldMag.activeSelf || newMag.activeSelf);
         }
@@ -80,7 +76,7 @@ namespace Tests
             Game.Do("weapon revolver 2", "wait 0.5");
             GameObject w = Weapon;
             Revolver rev = w.GetComponent<Revolver>();
-            Transform cam = CameraController.Instance.transform, gun = Part(w, "Gun");
+            Transform cam = CameraController.Instance.transform, gun = Game.Part(w, "Gun");
             AudioSource[] auds = gun.parent.GetComponents<AudioSource>();
             Material mat = gun.GetComponent<MeshRenderer>().sharedMaterial;
             Color plain = mat.color, orange = new Color(1f, 0.55f, 0.25f, 1f);
@@ -113,10 +109,10 @@ namespace Tests
 
             // Dimmed in the cooldown; the blocking reload after the lap refuses a left click, then ends.
             Game.Do("wait 0.5", "press fire1");
-            Assert.Equal(1, Beams());
+            Assert.Equal(1, Game.Beams());
             Assert.True(Gap(new Color(plain.r * 0.6f, plain.g * 0.6f, plain.b * 0.6f, 1f), mat.color) < 1e-4f);
             Game.Do("wait 0.7", "press fire1");
-            Assert.Equal(2, Beams());
+            Assert.Equal(2, Game.Beams());
         }
 
         [Fact]
@@ -124,18 +120,18 @@ namespace Tests
         {
             Game.Start(98, "Level 1-1");
             Game.Do("weapon revolver 2", "wait 0.5");
-            AudioSource charging = Part(Weapon, "Gun").parent.GetComponents<AudioSource>()[1];
+            AudioSource charging = Game.Part(Weapon, "Gun").parent.GetComponents<AudioSource>()[1];
             Game.Do("hold fire2", "wait 0.3", "release fire2");
-            Assert.Equal(0, Beams());
+            Assert.Equal(0, Game.Beams());
             Assert.False(charging.isPlaying);
             Game.Do("press fire1");
-            Assert.Equal(1, Beams());
+            Assert.Equal(1, Game.Beams());
 
             // After a full shot the reload is over by 1.2 s, but the 1.5 s cooldown still holds the charge.
             Game.Do("hold fire2", "wait 0.8", "release fire2");
-            Assert.Equal(2, Beams());
+            Assert.Equal(2, Game.Beams());
             Game.Do("wait 1.2", "press fire1", "hold fire2");
-            Assert.Equal(3, Beams());
+            Assert.Equal(3, Game.Beams());
             Assert.False(charging.isPlaying);
             Game.Do("wait 0.4");
             Assert.True(charging.isPlaying);

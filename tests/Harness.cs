@@ -3,6 +3,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Example;
 using GalvaDex.RobloxMode;
 using UnityEngine;
@@ -46,6 +47,12 @@ namespace Tests
             Plugin.Instance.SaveData.Save();
             Do("slot " + slot, "scene " + scene, "wait " + seconds);
         }
+
+        /// <summary>The first object named so under root (inactive ones too), or null.</summary>
+        public static Transform Part(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+
+        /// <summary>Revolver beams spawned in this scene, gone ones included.</summary>
+        public static int Beams() => GameHost.Spawned.Count(g => g.name.StartsWith("RevolverBeam"));
 
         /// <summary>The plug-in's log so far (the loader writes it to the game folder).</summary>
         public static string Log() => File.ReadAllText(Path.Combine(GameFixture.Folder, "BepInEx", "LogOutput.log"));

@@ -14,11 +14,6 @@ namespace Tests
     {
         static GameObject Weapon => GameHost.Guns.currentWeapon;
 
-        static Transform Part(GameObject w, string name) => w.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-
-        // Beams spawned in this scene, gone ones included.
-        static int Beams() => GameHost.Spawned.Count(g => g.name.StartsWith("RevolverBeam"));
-
         // Runs the start as its own process from a copy of the plug-in folder whose Weapons folder `change`
         // edits, so this process's model cache and plug-in folder stay as they were.
         static string RunWithWeapons(Action<string> change, params string[] commands)
@@ -48,13 +43,13 @@ namespace Tests
             Revolver rev = w.GetComponent<Revolver>();
             Assert.NotNull(w.GetComponent<RobloxRevolver>());
             Assert.False(rev.enabled);
-            Assert.True(Part(w, "Revolver Piercer Model").GetComponent<SkinnedMeshRenderer>().forceRenderingOff);
-            Assert.Same(Plugin.Instance.GetWeaponAssets("Piercer/Normal").First.Mesh, Part(w, "Gun").GetComponent<MeshFilter>().sharedMesh);
-            Assert.Same(Plugin.Instance.GetAvatar().Parts["Rig3"].Mesh, Part(w, "RightArm").GetComponent<MeshFilter>().sharedMesh);
+            Assert.True(Game.Part(w, "Revolver Piercer Model").GetComponent<SkinnedMeshRenderer>().forceRenderingOff);
+            Assert.Same(Plugin.Instance.GetWeaponAssets("Piercer/Normal").First.Mesh, Game.Part(w, "Gun").GetComponent<MeshFilter>().sharedMesh);
+            Assert.Same(Plugin.Instance.GetAvatar().Parts["Rig3"].Mesh, Game.Part(w, "RightArm").GetComponent<MeshFilter>().sharedMesh);
 
             Transform cam = CameraController.Instance.transform;
-            Vector3 muzzle = Part(w, "Muzzle").position;
-            AudioSource aud = Part(w, "Gun").parent.GetComponent<AudioSource>();
+            Vector3 muzzle = Game.Part(w, "Muzzle").position;
+            AudioSource aud = Game.Part(w, "Gun").parent.GetComponent<AudioSource>();
             int shakes = GameHost.CameraShakes;
             Game.Do("press fire1");
             RevolverBeam beam = Assert.Single(GameHost.SpawnedOf<RevolverBeam>());
@@ -74,14 +69,14 @@ namespace Tests
         {
             Game.Start(98, "Level 1-1");
             Game.Do("press fire1", "wait 0.1", "press fire1");
-            Assert.Equal(1, Beams());
+            Assert.Equal(1, Game.Beams());
             Game.Do("wait 0.05", "press fire1");
-            Assert.Equal(2, Beams());
+            Assert.Equal(2, Game.Beams());
 
             Game.Do("weapon revolver 0 alt", "wait 0.5", "press fire1", "wait 0.8", "press fire1");
-            Assert.Equal(3, Beams());
+            Assert.Equal(3, Game.Beams());
             Game.Do("wait 0.2", "press fire1");
-            Assert.Equal(4, Beams());
+            Assert.Equal(4, Game.Beams());
         }
 
         [Fact]
@@ -99,9 +94,9 @@ namespace Tests
 
             // Six shots: 1.2 s from 0.08 s after the last one, left click refused until then.
             Game.Do("wait 0.9", "press fire1");
-            Assert.Equal(6, Beams());
+            Assert.Equal(6, Game.Beams());
             Game.Do("wait 0.2", "press fire1");
-            Assert.Equal(7, Beams());
+            Assert.Equal(7, Game.Beams());
         }
 
         [Fact]
@@ -109,12 +104,12 @@ namespace Tests
         {
             Game.Start(98, "Level 1-1");
             Game.Do("hold fire2", "wait 0.1", "release fire2");
-            Assert.Equal(2, Beams());
+            Assert.Equal(2, Game.Beams());
             // lerp(0.35, 1.2, 1/5) = 0.52 s from 0.08 s after the last shot.
             Game.Do("wait 0.5", "press fire1");
-            Assert.Equal(2, Beams());
+            Assert.Equal(2, Game.Beams());
             Game.Do("wait 0.1", "press fire1");
-            Assert.Equal(3, Beams());
+            Assert.Equal(3, Game.Beams());
         }
 
         [Fact]
@@ -126,7 +121,7 @@ namespace Tests
             foreach (string v in new[] { "1", "2" })
             {
                 Game.Do("weapon revolver " + v);
-                Assert.Same(normal, Part(Weapon, "Gun").GetComponent<MeshFilter>().sharedMesh);
+                Assert.Same(normal, Game.Part(Weapon, "Gun").GetComponent<MeshFilter>().sharedMesh);
             }
 
             // No Piercer/Normal, a Piercer/Marksman Alt: the Marksman Alt finds it after both Piercer Alt keys;

@@ -20,8 +20,7 @@ namespace Tests
             return GameHost.Guns.currentWeapon;
         }
 
-        static Transform Part(GameObject sg, string name) => sg.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-        static AudioSource Audio(GameObject sg) => Part(sg, "Gun").parent.GetComponent<AudioSource>();
+        static AudioSource Audio(GameObject sg) => Game.Part(sg, "Gun").parent.GetComponent<AudioSource>();
         static int Count(string prefab) => GameHost.Spawned.Count(g => (object)g != null && g.name == prefab + "(Clone)");
         static string AmmoText() => GUI.LastPass.Select(d => d.Text).LastOrDefault(t => t != null && (t.EndsWith(" / 30") || t == "RELOADING..."));
         static Transform Cam => CameraController.Instance.transform;
@@ -33,9 +32,9 @@ namespace Tests
             GameObject sg = Draw(0);
             Assert.NotNull(sg.GetComponent<RobloxRifle>());
             Assert.False(sg.GetComponent<Shotgun>().enabled);
-            Assert.True(Part(sg, "Shotgun Core Eject Model").GetComponent<Renderer>().forceRenderingOff);
-            Assert.True(Part(sg, "Union1").gameObject.activeSelf);
-            Assert.NotNull(Part(sg, "RightArm"));
+            Assert.True(Game.Part(sg, "Shotgun Core Eject Model").GetComponent<Renderer>().forceRenderingOff);
+            Assert.True(Game.Part(sg, "Union1").gameObject.activeSelf);
+            Assert.NotNull(Game.Part(sg, "RightArm"));
 
             Game.Do("hold fire1", "wait 1");
             var beams = GameHost.SpawnedOf<RevolverBeam>();
@@ -70,8 +69,8 @@ namespace Tests
         {
             Game.Start(98, "Level 1-1");
             GameObject sg = Draw(1);
-            Transform slide = Part(sg, "PumpSlide");
-            Assert.Null(Part(sg, "Union1"));
+            Transform slide = Game.Part(sg, "PumpSlide");
+            Assert.Null(Game.Part(sg, "Union1"));
 
             Game.Do("press fire2", "wait 0.15");
             Assert.InRange(slide.localPosition.z, 0.5f, 0.61f);
