@@ -37,9 +37,9 @@ namespace GalvaDex.RobloxMode
                     }
                 }
             }
-            catch (Exception e) { Plugin.Log.LogError("save.json 로드 실패, 새로 생성: " + e); }
-            // On a missing, unparsable or "null" file, a default save is written right away and
-            // replaces whatever file was there.
+            catch (Exception e) { Plugin.Log.LogError("save.json 로드 실패, 새로 생성: " + e); return new ModSaveData(); }
+            // On a missing or "null" file, a default save is written right away. A file that could
+            // not be read or parsed is left as it is.
             ModSaveData fresh = new ModSaveData();
             fresh.Save();
             return fresh;

@@ -147,8 +147,8 @@ namespace GalvaDex.RobloxMode
         }
         public void OnParry()
         {
-            _parry = true;
             if (_punchStart < 0f) OnPunchStart(); // 펀치 시작 이벤트가 없었을 때의 보조 트리거
+            _parry = true;
         }
 
         internal float PunchK
@@ -222,7 +222,8 @@ namespace GalvaDex.RobloxMode
             var p = Plugin.Instance;
             bool show = ModeManager.IsActive && p.LArmEnabled.Value;
             ApplyVisibility(show);
-            if (!show || _block == null) return;
+            // Hidden, the arm lets go of the held item, so SyncHeldItem gives back its scale.
+            if (!show || _block == null) { SyncHeldItem(); return; }
 
             // 리볼버가 활성이면 왼팔을 아래로 내린다
             var rev = RobloxRevolver.ActivePistol;
@@ -334,7 +335,7 @@ namespace GalvaDex.RobloxMode
         {
             var p = Plugin.Instance;
             ItemIdentifier held = p.HeldItemFollow.Value && _punch != null && _punch.holding ? _punch.heldItem : null;
-            if (held != null && !held.gameObject.activeInHierarchy) held = null;
+            if (held != null && (!held.gameObject.activeInHierarchy || Block == null || !_block.activeInHierarchy)) held = null;
             // The previous item's scale is restored only if it still equals what was applied here.
             // A scale changed elsewhere is left alone.
             if (_heldRendererItem != held)

@@ -501,7 +501,7 @@ namespace GalvaDex.RobloxMode
         {
             if (o == null) return "null";
             var u = o as Object;
-            if (u != null && u == null) return "destroyed"; // Unity fake null
+            if ((object)u != null && u == null) return "destroyed"; // Unity fake null
             return o.GetType().Name + (u != null ? ":" + u.name : "");
         }
 

@@ -56,6 +56,12 @@ namespace GalvaDex.RobloxMode
             }
             Apply(k);
         }
+
+        // Each ring made its own material in Spawn; it goes with the ring.
+        void OnDestroy()
+        {
+            Destroy(GetComponent<MeshRenderer>().sharedMaterial);
+        }
     }
 
     internal class RobloxModeRunner : MonoBehaviour

@@ -302,7 +302,7 @@ namespace GalvaDex.RobloxMode
             var uo = o as UnityEngine.Object;
             // A destroyed Unity object still has a managed reference, but Unity's == reports it as
             // null.
-            if (uo != null && uo == null) return "destroyed";
+            if ((object)uo != null && uo == null) return "destroyed";
             return o.GetType().Name + (uo != null ? ":" + uo.name : "");
         }
 

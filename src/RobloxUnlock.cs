@@ -315,6 +315,8 @@ namespace GalvaDex.RobloxMode
         internal void Disarm()
         {
             _disarmed = true;
+            // Disarm follows a move to a recorded spot; the hover re-anchors there, however short the move.
+            _base = transform.position;
         }
 
         private void Update()

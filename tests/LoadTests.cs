@@ -101,11 +101,13 @@ namespace Tests
             string before = File.ReadAllText(path);
             try
             {
-                File.WriteAllText(path, "{ not json");
+                // A partly written file: the session runs on defaults, and the file keeps its data.
+                string partial = "{ \"RobloxUnlocked\": true, \"Currency\": 250, \"UnlockedWea";
+                File.WriteAllText(path, partial);
                 ModSaveData fresh = ModSaveData.Load();
                 Assert.False(fresh.RobloxUnlocked);
                 Assert.NotNull(fresh.UnlockedWeapons);
-                Assert.False((bool)JObject.Parse(File.ReadAllText(path))["RobloxUnlocked"]);
+                Assert.Equal(partial, File.ReadAllText(path));
 
                 File.WriteAllText(path, "{ \"RobloxUnlocked\": true, \"UnlockedWeapons\": null }");
                 ModSaveData loaded = ModSaveData.Load();
