@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace GalvaDex.RobloxMode
 {
-    internal class RevolverSkip : MonoBehaviour { }
+    internal class WeaponSkip : MonoBehaviour { }
 
     /// <summary>
     /// 1인칭 Roblox 왼팔 모델. MeshFilter는 별도 Block GameObject에 두고,
@@ -284,10 +284,10 @@ namespace GalvaDex.RobloxMode
             // 전기톱 갈기 자세
             if (sawActive)
             {
-                float ik = SawGrindK;
-                if (ik > punchK)
+                float grindK = SawGrindK;
+                if (grindK > punchK)
                 {
-                    punchK = ik;
+                    punchK = grindK;
                     hand = new Vector3(p.SOGrindHandX.Value, p.SOGrindHandY.Value, p.SOGrindHandZ.Value);
                     rot = Quaternion.Euler(p.SOGrindPitch.Value, p.SOGrindYaw.Value, 0f);
                 }

@@ -125,10 +125,10 @@ namespace Tests
             }
 
             // No Piercer/Normal, a Piercer/Marksman Alt: the Marksman Alt finds it after both Piercer Alt keys;
-            // the Piercer has nothing to share, gets RevolverSkip and fires as the game's own revolver.
+            // the Piercer has nothing to share, gets WeaponSkip and fires as the game's own revolver.
             string output = RunWithWeapons(w => { AddModel(w, "Piercer/Marksman Alt"); Directory.Delete(Path.Combine(w, "Piercer", "Normal"), true); },
                 "slot 98", "scene Level 1-1", "wait 0.5", "press fire1", "status", "weapon revolver 1 alt", "status");
-            Assert.Contains("attached: RevolverSkip on Revolver Piercer at", output);
+            Assert.Contains("attached: WeaponSkip on Revolver Piercer at", output);
             Assert.Contains("sourceWeapon=Revolver Piercer, alternateStartPoint=(0.00, 0.00, 0.00)", output);
             Assert.Contains("무기 모델 [Piercer Alt/Piercer Alt]", output);
             Assert.Contains("'Revolver Marksman Alt' variant=Piercer Alt/Marksman Alt: 전용 모델 없음 → Piercer/Marksman Alt 모델 사용", output);

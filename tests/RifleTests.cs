@@ -183,7 +183,7 @@ namespace Tests
         }
 
         [Fact]
-        public void NoModelAtAll_ShotgunGetsRevolverSkipAndStays()
+        public void NoModelAtAll_ShotgunGetsWeaponSkipAndStays()
         {
             string bin = CopyOutput("Pump Charge", "Core Eject");
             string game = Path.Combine(bin, "game");
@@ -193,7 +193,7 @@ namespace Tests
                     "press fire1", "status");
                 Assert.Contains("샷건 'Shotgun Core Eject' variation=0 → ShotGun/Core Eject: 모델 없음 → 원본 유지", output);
                 string s = Statuses(output)[0];
-                Assert.Contains("attached: RevolverSkip on Shotgun Core Eject", s);
+                Assert.Contains("attached: WeaponSkip on Shotgun Core Eject", s);
                 Assert.DoesNotContain("RobloxRifle", s);
                 Assert.Contains("weaponType=shotgun0, sourceWeapon=Shotgun Core Eject", s);
             }
