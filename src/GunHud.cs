@@ -73,11 +73,11 @@ namespace GalvaDex.RobloxMode
             return _gunCam;
         }
 
-        /// 월드 좌표 → GUI 좌표 (HudMode가 0일 때만)
+        /// 월드 좌표 → GUI 좌표 (HudMode가 Weapon일 때만)
         private static bool ProjectToScreen(Vector3 world, out Vector2 gui)
         {
             gui = Vector2.zero;
-            if (Plugin.Instance.HudMode.Value != 0) return false;
+            if (Plugin.Instance.HudMode.Value != HudModeKind.Weapon) return false;
             var cam = GunCamera();
             if (cam == null) return false;
             var sp = cam.WorldToScreenPoint(world);
@@ -131,7 +131,7 @@ namespace GalvaDex.RobloxMode
         public void Scan()
         {
             if (_host == null) return;
-            int r0 = 0, l0 = 0;
+            int newRenderers = 0, newLights = 0;
             foreach (var r in _host.GetComponentsInChildren<Renderer>(true))
             {
                 if (r == null) continue;
@@ -139,15 +139,15 @@ namespace GalvaDex.RobloxMode
                 if (_own != null && r.transform.IsChildOf(_own)) continue;
                 // The set blocks duplicates across repeated scans, and the list keeps iteration
                 // order. Entries are added but never removed.
-                if (_rendererSet.Add(r)) { _renderers.Add(r); r0++; }
+                if (_rendererSet.Add(r)) { _renderers.Add(r); newRenderers++; }
             }
             foreach (var lt in _host.GetComponentsInChildren<Light>(true))
             {
                 if (lt == null) continue;
                 if (_own != null && lt.transform.IsChildOf(_own)) continue;
-                if (_lightSet.Add(lt)) { _lights.Add(lt); l0++; }
+                if (_lightSet.Add(lt)) { _lights.Add(lt); newLights++; }
             }
-            if (!_logged && (r0 > 0 || l0 > 0))
+            if (!_logged && (newRenderers > 0 || newLights > 0))
             {
                 _logged = true;
                 Plugin.Log.LogInfo($"원본 무기 '{_host.name}' 숨김 대상: 렌더러 "

@@ -10,13 +10,9 @@ namespace GalvaDex.RobloxMode
     internal class LungeFx : MonoBehaviour
     {
         private LineRenderer _trail;
-        /// <summary>
-        /// These three arrays must stay the same length as LineCount. Tick loops over LineCount,
-        /// while Clear loops over _lines.Length.
-        /// </summary>
-        private readonly LineRenderer[] _lines = new LineRenderer[10];
-        private readonly Vector3[] _lineStart = new Vector3[10];
-        private readonly float[] _lineSpeed = new float[10];
+        private readonly LineRenderer[] _lines = new LineRenderer[LineCount];
+        private readonly Vector3[] _lineStart = new Vector3[LineCount];
+        private readonly float[] _lineSpeed = new float[LineCount];
         private Light _light;
 
         private readonly List<Vector3> _pts = new List<Vector3>();
@@ -127,7 +123,7 @@ namespace GalvaDex.RobloxMode
             {
                 // Each line gets its own slot around the circle, with up to ±0.35 of a slot of
                 // jitter. With 10 lines the slots are 36° apart.
-                float a = (((float)i) + Random.Range(-0.35f, 0.35f)) / LineCount * Mathf.PI * 2f;
+                float a = (i + Random.Range(-0.35f, 0.35f)) / LineCount * Mathf.PI * 2f;
                 float r = Random.Range(0.32f, 0.55f);
                 // Start points lie on an ellipse 1.6 times wider than tall, 1.4 to 2.2 units
                 // ahead, in camera-local space.

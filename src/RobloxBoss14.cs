@@ -1127,7 +1127,7 @@ namespace GalvaDex.RobloxMode
                 // Stamp the landing time only once, so poseT counts up from the first ground
                 // contact.
                 if (hitGround && _introLandT < 0f) { _introLandT = Time.time; }
-                poseType = hitGround ? 11 : 10;
+                poseType = hitGround ? BossPose.IntroDraw : BossPose.IntroAir;
                 poseT = hitGround ? Time.time - _introLandT : 0f;
                 speedN = 0f;
             }
@@ -1143,7 +1143,7 @@ namespace GalvaDex.RobloxMode
             float fwd;
             switch (poseType)
             {
-                case 11: fwd = 22f; break; // 착지
+                case BossPose.IntroDraw: fwd = 22f; break; // 착지
                 case 7:  fwd = 40f; break; // Slash
                 default: fwd = 16f; break;
             }

@@ -38,9 +38,9 @@ namespace GalvaDex.RobloxMode
                 Traverse st = Traverse.Create(uiComp);
                 st.Field("slotIndex").SetValue(slot);
                 object data = GetSlotData(slot);
-                MethodInfo usMi = AccessTools.Method(typeof(SaveSlotMenu), "UpdateSlotState");
+                MethodInfo updateSlotState = AccessTools.Method(typeof(SaveSlotMenu), "UpdateSlotState");
                 // With no data, the row keeps the template's state.
-                if (usMi != null && data != null) usMi.Invoke(__instance, new object[] { uiComp, data });
+                if (updateSlotState != null && data != null) updateSlotState.Invoke(__instance, new object[] { uiComp, data });
                 SetText(st.Field("slotNumberLabel").GetValue(), "ROBLOX");
                 AddClick(st.Field("selectButton").GetValue(), () =>
                 {
@@ -72,13 +72,13 @@ namespace GalvaDex.RobloxMode
                     var m = AccessTools.Method(typeof(GameProgressSaver), "GetDirectorySlotData");
                     if (m != null) return m.Invoke(null, new object[] { savePath });
                 }
-                MethodInfo um = AccessTools.Method(typeof(SaveSlotMenu), "UpdateSlotState");
+                MethodInfo updateSlotState = AccessTools.Method(typeof(SaveSlotMenu), "UpdateSlotState");
                 // Without a save folder, it builds a blank instance of UpdateSlotState's second
                 // parameter type with exists false. The true argument allows a non-public
                 // constructor.
-                Type pt = um != null ? um.GetParameters()[1].ParameterType : null;
-                if (pt == null) return null;
-                object d = Activator.CreateInstance(pt, true);
+                Type dataType = updateSlotState != null ? updateSlotState.GetParameters()[1].ParameterType : null;
+                if (dataType == null) return null;
+                object d = Activator.CreateInstance(dataType, true);
                 Traverse.Create(d).Field("exists").SetValue(false);
                 return d;
             }

@@ -146,7 +146,7 @@ namespace GalvaDex.RobloxMode
         // A spot just behind the respawn point, raised to the floor.
         private static Vector3 BehindStart(NewMovement nm)
         {
-            LayerMask bridgeMask = LayerMaskDefaults.Get(LMD.Environment);
+            LayerMask environmentMask = LayerMaskDefaults.Get(LMD.Environment);
             float half = Plugin.Instance.UnlockItemHeight.Value * 0.5f;
             Vector3 start = nm.transform.position;
             Vector3 back = nm.transform.forward;
@@ -166,10 +166,10 @@ namespace GalvaDex.RobloxMode
                 Vector3 dir = Quaternion.Euler(0f, ang, 0f) * back;
                 // Skips a direction whose path is blocked by environment geometry within the
                 // distance plus 0.6 m.
-                if (Physics.Raycast(start, dir, dist + 0.6f, bridgeMask, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Raycast(start, dir, dist + 0.6f, environmentMask, QueryTriggerInteraction.Ignore)) continue;
                 // Casts down from 0.5 m up, at most 8 m. The hit point is lifted by half the item
                 // height plus 0.05 m so the item rests on the floor.
-                if (Physics.Raycast(start + dir * dist + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 8f, bridgeMask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(start + dir * dist + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 8f, environmentMask, QueryTriggerInteraction.Ignore))
                     return hit.point + Vector3.up * (half + 0.05f);
             }
             Plugin.Log.LogWarning("[Unlock] 시작 위치 주변에 놓을 바닥을 못 찾음 → 플레이어 바로 옆");

@@ -77,14 +77,14 @@ namespace GalvaDex.RobloxMode
                         p.RHip = new Vector3(-35f, 0f, 0f);
                         return;
                     }
-                case 10: // 암전 직전 꿇은 짧은 유휴
+                case IntroAir: // 암전 직전 꿇은 짧은 유휴
                     p.Hip = new Vector3(8f, 0f, 0f);
                     p.LSh = new Vector3(-150f, 0f, -30f);
                     p.RSh = new Vector3(-30f, 0f, 40f);
                     p.LHip = new Vector3(-30f, 0f, -6f);
                     p.RHip = new Vector3(20f, 0f, 6f);
                     return;
-                case 11: // 인트로: 실루엣이 일어나며 무기를 뽑는다
+                case IntroDraw: // 인트로: 실루엣이 일어나며 무기를 뽑는다
                     {
                         // a stays 1 until t = 0.15 and falls to 0 by 0.35, removing the kneel lean
                         // of 22 on the hip and -35 on the legs. u raises the arm from 0.2 to 0.8
