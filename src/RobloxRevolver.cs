@@ -100,8 +100,7 @@ namespace GalvaDex.RobloxMode
         internal const float ReloadRoll = -60f;
         /// <summary>
         /// Reload phases are fractions u in [0,1] of the reload duration and must stay in ascending
-        /// order. HandUpStart overlaps the end of MagOutEnd. InsertEnd also gates input after
-        /// drawing.
+        /// order. HandUpStart overlaps the end of MagOutEnd.
         /// </summary>
         private const float MagOutStart = 0.12f;
         private const float MagOutEnd = 0.24f;
@@ -134,7 +133,7 @@ namespace GalvaDex.RobloxMode
 
             // 원본 렌더러/캔버스를 숨길 목록에 모으고, ULTRAKILL/Master 셰이더를 쓰는
             // SkinnedMeshRenderer의 재질을 우리 머티리얼의 바탕으로 쓴다.
-            Material tempSrcMat = null, gripMat = null;
+            Material sourceMat = null, fallbackMat = null;
             var layer = rev.gameObject.layer;
             foreach (var r in rev.GetComponentsInChildren<Renderer>(true))
             {
@@ -147,25 +146,25 @@ namespace GalvaDex.RobloxMode
                 // The first SkinnedMeshRenderer using ULTRAKILL/Master supplies both the base
                 // material and the layer. Otherwise the first other skinned material is used, and
                 // this can stay null.
-                if (tempSrcMat == null && r is SkinnedMeshRenderer && m.shader != null
+                if (sourceMat == null && r is SkinnedMeshRenderer && m.shader != null
                     && m.shader.name.StartsWith("ULTRAKILL/Master"))
                 {
-                    tempSrcMat = m;
+                    sourceMat = m;
                     layer = r.gameObject.layer;
                 }
-                else if (gripMat == null && r is SkinnedMeshRenderer)
+                else if (fallbackMat == null && r is SkinnedMeshRenderer)
                 {
-                    gripMat = m; // 대체 재질
+                    fallbackMat = m; // 대체 재질
                 }
             }
-            if (tempSrcMat == null) tempSrcMat = gripMat;
+            if (sourceMat == null) sourceMat = fallbackMat;
             _hiddenCanvases.AddRange(rev.GetComponentsInChildren<Canvas>(true));
 
             _root = new GameObject("RobloxWeapon_" + variantKey);
             _root.layer = layer;
             _root.transform.SetParent(rev.transform, false);
             _gunBaseColor = _gunPart.Tint;
-            _gunMat = ViewAnim.MakeMaterial(tempSrcMat, _gunPart.Texture, _gunBaseColor, "RobloxGunMat");
+            _gunMat = ViewAnim.MakeMaterial(sourceMat, _gunPart.Texture, _gunBaseColor, "RobloxGunMat");
             // Rotating the mesh 180° about Y maps (x, y, z) to (-x, y, -z). The muzzle is
             // therefore taken from the -X end cap and mirrored. For example, a cap at (-1.2, 0.1,
             // 0.05) becomes (1.2, 0.1, -0.05).
@@ -196,14 +195,14 @@ namespace GalvaDex.RobloxMode
             _gripLocal = new Vector3(-_gunPart.Size.x * 0.38f, -_gunPart.Size.y * 0.15f, 0f);
             // This must run after _gripLocal is set, because the magazine seat is derived from
             // gripX.
-            CreateMagazines(tempSrcMat, layer, flip);
+            CreateMagazines(sourceMat, layer, flip);
 
             // 팔: 아바타의 팔 에셋(모델/질감/길이)
             if (avatar != null && avatar.Parts.TryGetValue(Plugin.Instance.PArmPart.Value, out var armPart))
             {
                 // This is half of the longest side. For example, a size of (1, 2, 1) gives 1.
                 _armHalfLen = Mathf.Max(armPart.Size.x, Mathf.Max(armPart.Size.y, armPart.Size.z)) * 0.5f;
-                var baseMat = ViewAnim.MakeMaterial(tempSrcMat, armPart.Texture, Color.white, "RobloxRightArmMat");
+                var baseMat = ViewAnim.MakeMaterial(sourceMat, armPart.Texture, Color.white, "RobloxRightArmMat");
                 _armObj = ViewAnim.MakeMeshObject("RightArm", _root.transform, layer, armPart.Mesh, baseMat);
             }
 
@@ -225,7 +224,7 @@ namespace GalvaDex.RobloxMode
             }
             Plugin.Log.LogInfo($"[{dumpKey}] Roblox 권총 부착 (자체 애니메이션): gunVariation={rev.gunVariation}, alt={rev.altVersion}, layer={layer}, " +
                 $"revLossyScale={rev.transform.lossyScale}, grip={_gripLocal}, muzzle={_muzzle.localPosition}, " +
-                $"sourceMat={(tempSrcMat != null ? tempSrcMat.name + "/" + tempSrcMat.shader.name : "null")}, " +
+                $"sourceMat={(sourceMat != null ? sourceMat.name + "/" + sourceMat.shader.name : "null")}, " +
                 $"gunShots={(rev.gunShots != null ? rev.gunShots.Length : 0)}, beam={(rev.revolverBeam != null ? rev.revolverBeam.name : "null")}, " +
                 $"beamSuper={(rev.revolverBeamSuper != null ? rev.revolverBeamSuper.name : "null")}, chargingSound={DescribeObj(rev.chargingSound)}, " +
                 $"chargedSound={DescribeObj(rev.chargedSound)}, superGunSound={DescribeObj(rev.superGunSound)}");
@@ -380,9 +379,9 @@ namespace GalvaDex.RobloxMode
             var p = Plugin.Instance;
             // While time is stopped, input is ignored entirely.
             if (Time.timeScale <= 0f) return;
-            // Input waits for the drawing animation to reach InsertEnd (0.60) of its duration. For
-            // example, a 0.5 s draw gives 0.3 s.
-            if (Time.time - _drawStart < p.PDrawDuration.Value * InsertEnd) return;
+            // Input waits for the drawing animation to reach 60% of its duration. For example, a
+            // 0.5 s draw gives 0.3 s.
+            if (Time.time - _drawStart < p.PDrawDuration.Value * 0.6f) return;
             var gc = _rev.gc != null ? _rev.gc : MonoSingleton<GunControl>.Instance;
             if (gc != null && !gc.activated)
             {
@@ -614,7 +613,7 @@ namespace GalvaDex.RobloxMode
                     0.5f, p.PPitch.Value * UnityEngine.Random.Range(1f, 1.12f));
             var camCtrl = MonoSingleton<CameraController>.Instance;
             if (camCtrl != null) camCtrl.CameraShake(p.PShake.Value * 1.3f);
-            Kick(0.8f, HandAwayStart);
+            Kick(0.8f, 0.7f);
             _fanLastShot = Time.time;
         }
 
@@ -761,7 +760,7 @@ namespace GalvaDex.RobloxMode
                     // covers mh * 1.05 * t² over 0.12 of the reload, which ends at 2.1 * mh /
                     // (0.12 * dur). For example, mh 0.5 and dur 1 give 8.75 / 2 ≈ 4.4 units per
                     // second.
-                    _magRelVel = drop * (2.1f * mh / Mathf.Max(0.02f, dur * MagOutStart) * 0.5f);
+                    _magRelVel = drop * (2.1f * mh / Mathf.Max(0.02f, dur * 0.12f) * 0.5f);
                     // The rotation is captured once at release, so the falling magazine stops
                     // following the gun.
                     _magRelRot = Quaternion.Inverse(cam.rotation) * gt.rotation;
@@ -813,8 +812,8 @@ namespace GalvaDex.RobloxMode
             // A held punch takes priority. Releasing LeftHolder lets another pistol take the left
             // arm.
             var la = RobloxArm.ActiveArm;
-            bool kick = la != null && la.PunchRef != null && la.PunchRef.holding;
-            if (!on || kick || la == null
+            bool punchHeld = la != null && la.PunchRef != null && la.PunchRef.holding;
+            if (!on || punchHeld || la == null
                 || la.Block == null || !la.Block.gameObject.activeInHierarchy)
             {
                 if (LeftHolder == this) LeftHolder = null; // 다른 권총이 이어받게 한다
@@ -829,9 +828,9 @@ namespace GalvaDex.RobloxMode
             float k = la.PunchK;
             if (k > 0f)
             {
-                la.GetPunchPose(out var lockT, out var lockR);
-                hand = Vector3.LerpUnclamped(hand, lockT, k);
-                rot = Quaternion.Slerp(rot, lockR, k);
+                la.GetPunchPose(out var punchHand, out var punchRot);
+                hand = Vector3.LerpUnclamped(hand, punchHand, k);
+                rot = Quaternion.Slerp(rot, punchRot, k);
             }
             ViewAnim.PlaceArmByHand(la.Block, cam, hand, rot, la.HalfLenStud * scale, scale);
             la.SyncHeldItem();
@@ -897,12 +896,12 @@ namespace GalvaDex.RobloxMode
             Color c = _gunBaseColor;
             if (_charging)
             {
-                var gc = _ability == Ability.Ricochet ? RicochetChargeColor : ChargeColor;
+                var glowColor = _ability == Ability.Ricochet ? RicochetChargeColor : ChargeColor;
                 // At full charge the glow pulses between 0.5 and 1.0 at 25 radians per second.
                 float glow = _charge >= 1f
                     ? 0.75f + 0.25f * Mathf.Sin(Time.time * 25f)
                     : _charge;
-                c = Color.Lerp(_gunBaseColor, gc, glow);
+                c = Color.Lerp(_gunBaseColor, glowColor, glow);
             }
             else if (Time.time < _superReadyTime)
             {
@@ -1135,7 +1134,7 @@ namespace GalvaDex.RobloxMode
             // Bigger kicks recover more slowly. For example, recovery 5 and _recoilScale 4 give
             // sqrt(4 * 0.70) ≈ 1.67, so omega ≈ 18 / 1.67 ≈ 10.8. Any scale product below 1 leaves
             // omega at recovery * 3.6.
-            float omega = p.PRecoilRecovery.Value * 3.6f / Mathf.Max(1f, Mathf.Sqrt(_recoilScale * HandAwayStart));
+            float omega = p.PRecoilRecovery.Value * 3.6f / Mathf.Max(1f, Mathf.Sqrt(_recoilScale * 0.7f));
             _recoilSpring.Step(dt, omega, 0.6f);
             _kickYaw.Step(dt, omega * 0.8f, 0.5f);
             _kickRoll.Step(dt, omega * 0.8f, 0.5f);
@@ -1184,7 +1183,7 @@ namespace GalvaDex.RobloxMode
             var rot = swayRot * Quaternion.Euler(
                 -p.PRecoilAngle.Value * recoil // 위로 튐
                 + 45f * drawK + ReloadPitch * gw - 6f * bump,
-                0f * gw + kickYaw,
+                ReloadYaw * gw + kickYaw,
                 p.PFanCant.Value * fanK + ReloadRoll * gw + kickRoll - 12f * drawK);
             var grip = pos + baseRot * (_gripLocal * s);
             // Recoil below -0.3 is clamped, which limits how far the overshoot pushes the gun
@@ -1261,7 +1260,7 @@ namespace GalvaDex.RobloxMode
                 case Ability.Cola:
                     // Only whole 100s count, clamped to 0–4. For example, 250 gives "COLA [##--]".
                     int n = Mathf.Clamp(Mathf.FloorToInt(CoinCharge / 100f), 0, 4);
-                    var sb = new System.Text.StringBuilder("COLA [");
+                    var sb = new StringBuilder("COLA [");
                     for (int i = 0; i < 4; i++) sb.Append(i < n ? '#' : '-');
                     sb.Append(']');
                     return sb.ToString();

@@ -298,7 +298,7 @@ class RobloxRifle : MonoBehaviour
         // The direction is flattened to the horizontal plane. If the muzzle sits almost straight
         // above the grip (squared length ≤ 0.0001), it falls back to +Z.
         _fwdLocal = d.sqrMagnitude > 0.0001f ? d.normalized : Vector3.forward;
-        var part = (AvatarAssets.Part)null;
+        AvatarAssets.Part part = null;
         if (_usingObj && weaponAssets.Parts.TryGetValue(cfg.RUnderbarrelPart.Value, out part))
         {
             weaponAssets.GetCombinedBounds(out var gunCenterOrig, out _);
@@ -331,12 +331,12 @@ class RobloxRifle : MonoBehaviour
         if (_underPartObj != null) _underPartObj.SetActive(false);
         if (_ability == Ability.Saw) return; // 톱날은 총 그대로
 
-        var up = new GameObject("Underbarrel_" + _ability);
-        up.layer = _layer;
-        up.transform.SetParent(_gunObj.transform, false);
-        up.transform.localPosition = _underCenter + new Vector3(0f, cfg.RUnderOffsetY.Value, 0f);
-        up.transform.localRotation = Quaternion.LookRotation(_fwdLocal, Vector3.up);
-        _attachRoot = up.transform;
+        var underbarrel = new GameObject("Underbarrel_" + _ability);
+        underbarrel.layer = _layer;
+        underbarrel.transform.SetParent(_gunObj.transform, false);
+        underbarrel.transform.localPosition = _underCenter + new Vector3(0f, cfg.RUnderOffsetY.Value, 0f);
+        underbarrel.transform.localRotation = Quaternion.LookRotation(_fwdLocal, Vector3.up);
+        _attachRoot = underbarrel.transform;
 
         BuildPumpShotgun();
     }
@@ -347,15 +347,15 @@ class RobloxRifle : MonoBehaviour
         var cfg = Plugin.Instance;
         var zMin = cfg.PCForeEndZMin.Value; var zMax = cfg.PCForeEndZMax.Value;
         var yMin = cfg.PCForeEndYMin.Value; var yMax = cfg.PCForeEndYMax.Value;
-        var groupA = new GameObject("PumpSlide");
-        groupA.layer = _layer;
-        groupA.transform.SetParent(_gunObj.transform, false);
-        _pumpGrip = groupA.transform;
+        var slide = new GameObject("PumpSlide");
+        slide.layer = _layer;
+        slide.transform.SetParent(_gunObj.transform, false);
+        _pumpGrip = slide.transform;
         _pumpGripRest = Vector3.zero;
         int movedTris = 0, totalTris = 0;
         foreach (var mf in _gunObj.GetComponentsInChildren<MeshFilter>(true))
         {
-            if (mf.transform.IsChildOf(groupA.transform)) continue; // 이미 슬라이드로 옮긴 조각
+            if (mf.transform.IsChildOf(slide.transform)) continue; // 이미 슬라이드로 옮긴 조각
             var mesh = mf.sharedMesh;
             if (mesh == null) continue;
             // Only the child's local position is added, so the fore-end box test works in _gunObj
@@ -394,31 +394,31 @@ class RobloxRifle : MonoBehaviour
             // Both halves are full copies of the source mesh with the same vertex buffer and
             // differ only in their index lists. The source mesh asset itself is not changed; only
             // this MeshFilter is pointed at the body copy.
-            var meshA = Object.Instantiate(mesh); // 나머지
-            var meshB = Object.Instantiate(mesh); // 앞손잡이 조각 (슬라이드에 붙는다)
-            meshA.name = mesh.name + "_Body";
-            meshB.name = mesh.name + "_ForeEnd";
+            var bodyMesh = Object.Instantiate(mesh); // 나머지
+            var foreEndMesh = Object.Instantiate(mesh); // 앞손잡이 조각 (슬라이드에 붙는다)
+            bodyMesh.name = mesh.name + "_Body";
+            foreEndMesh.name = mesh.name + "_ForeEnd";
             for (int sm = 0; sm < mesh.subMeshCount; sm++)
             {
-                meshA.SetTriangles(keepTris[sm], sm);
-                meshB.SetTriangles(fwdTris[sm], sm);
+                bodyMesh.SetTriangles(keepTris[sm], sm);
+                foreEndMesh.SetTriangles(fwdTris[sm], sm);
             }
-            mf.sharedMesh = meshA;
-            var t2 = new GameObject(mf.gameObject.name + "_ForeEnd");
-            t2.layer = _layer;
-            t2.transform.SetParent(groupA.transform, false);
+            mf.sharedMesh = bodyMesh;
+            var foreEndObj = new GameObject(mf.gameObject.name + "_ForeEnd");
+            foreEndObj.layer = _layer;
+            foreEndObj.transform.SetParent(slide.transform, false);
             // The slide piece copies the child's local transform under PumpSlide. PumpSlide sits
             // at the identity under _gunObj, so at rest the piece lines up exactly with the body
             // it was cut from.
-            t2.transform.localPosition = local;
-            t2.transform.localRotation = mf.transform.localRotation;
-            t2.transform.localScale = mf.transform.localScale;
-            t2.AddComponent<MeshFilter>().sharedMesh = meshB;
-            var mr2 = mf.GetComponent<MeshRenderer>();
-            var mr2b = t2.AddComponent<MeshRenderer>();
-            mr2b.shadowCastingMode = ShadowCastingMode.Off;
-            mr2b.receiveShadows = false;
-            if (mr2 != null) mr2b.sharedMaterials = mr2.sharedMaterials;
+            foreEndObj.transform.localPosition = local;
+            foreEndObj.transform.localRotation = mf.transform.localRotation;
+            foreEndObj.transform.localScale = mf.transform.localScale;
+            foreEndObj.AddComponent<MeshFilter>().sharedMesh = foreEndMesh;
+            var srcRenderer = mf.GetComponent<MeshRenderer>();
+            var foreEndRenderer = foreEndObj.AddComponent<MeshRenderer>();
+            foreEndRenderer.shadowCastingMode = ShadowCastingMode.Off;
+            foreEndRenderer.receiveShadows = false;
+            if (srcRenderer != null) foreEndRenderer.sharedMaterials = srcRenderer.sharedMaterials;
         }
         Plugin.Log.LogInfo($"펌프 앞 손잡이 분리: {movedTris}/{totalTris} 삼각형 (상자 z[{zMin},{zMax}] y[{yMin},{yMax}])");
     }
@@ -1123,7 +1123,7 @@ class RobloxRifle : MonoBehaviour
         float grenadePulse = _grenadeKick * _grenadeKick;
 
         // 톱은 왼팔 없이 한손 자세로 든다
-        float svt = _ability == Ability.Saw ? 1f : 0f;
+        float oneHandK = _ability == Ability.Saw ? 1f : 0f;
         // 펌프 슬라이드 진행 0~1
         float pumpW = 0f;
         if (_ability == Ability.Shotgun)
@@ -1157,7 +1157,7 @@ class RobloxRifle : MonoBehaviour
         bool armVis = arm != null && arm.Block != null && arm.Block.gameObject.activeInHierarchy;
         // Only a visible left arm held by this weapon passes its punch on to the gun. The saw
         // instead always uses the full one-hand pose (pk = 1).
-        float pk = armVis && HoldsLeftArm ? arm.PunchK : svt;
+        float pk = armVis && HoldsLeftArm ? arm.PunchK : oneHandK;
         finalPos += new Vector3(0.020f, -0.025f, -0.020f) * pk;
 
         var finalRot = swayRot
@@ -1178,25 +1178,25 @@ class RobloxRifle : MonoBehaviour
         ViewAnim.SetWorldScale(gt, s);
 
         // 왼손이 잡는 지점 (총 모델 좌표)
-        var gripOff2 = _ability == Ability.Shotgun ? new Vector3(cfg.PCLeftHandX.Value, cfg.PCLeftHandY.Value, cfg.PCLeftHandZ.Value)
+        var leftGrip = _ability == Ability.Shotgun ? new Vector3(cfg.PCLeftHandX.Value, cfg.PCLeftHandY.Value, cfg.PCLeftHandZ.Value)
             : new Vector3(cfg.RLeftHandX.Value, cfg.RLeftHandY.Value, cfg.RLeftHandZ.Value);
         // The left hand rides the slide backwards along the barrel axis.
-        if (_ability == Ability.Pump || _ability == Ability.Shotgun) gripOff2 += -_fwdLocal * (cfg.PCPumpSlide.Value * pumpW);
-        float lmw = 0f;
-        if (rt >= 0f && HoldsLeftArm) gripOff2 = ReloadLeftHand(rt, gripOff2, new Vector3(cfg.RMagX.Value, cfg.RMagY.Value, cfg.RMagZ.Value), out lmw);
+        if (_ability == Ability.Pump || _ability == Ability.Shotgun) leftGrip += -_fwdLocal * (cfg.PCPumpSlide.Value * pumpW);
+        float magW = 0f;
+        if (rt >= 0f && HoldsLeftArm) leftGrip = ReloadLeftHand(rt, leftGrip, new Vector3(cfg.RMagX.Value, cfg.RMagY.Value, cfg.RMagZ.Value), out magW);
 
         // 잡는 지점들을 카메라 공간으로
-        var gripWorld = cam.InverseTransformPoint(gt.TransformPoint(_gripLocal));
-        var gripRelW = cam.InverseTransformPoint(gt.TransformPoint(gripOff2));
+        var gripCam = cam.InverseTransformPoint(gt.TransformPoint(_gripLocal));
+        var leftGripCam = cam.InverseTransformPoint(gt.TransformPoint(leftGrip));
 
         if (armVis && HoldsLeftArm) // 왼팔이 보일 때만
         {
             float lArmWorld = cfg.LArmWorldPerStud.Value;
             var lArmRot = _ability == Ability.Shotgun ? finalRot * Quaternion.Euler(cfg.PCLeftArmPitch.Value, cfg.PCLeftArmYaw.Value, cfg.RLeftArmRoll.Value)
                 : finalRot * Quaternion.Euler(cfg.RLeftArmPitch.Value, cfg.RLeftArmYaw.Value, cfg.RLeftArmRoll.Value);
-            if (lmw > 0f) lArmRot = Quaternion.Slerp(lArmRot, finalRot * Quaternion.Euler(-160f, 10f, 0f), lmw); // 장전: 탄창 쪽으로 팔을 든다
+            if (magW > 0f) lArmRot = Quaternion.Slerp(lArmRot, finalRot * Quaternion.Euler(-160f, 10f, 0f), magW); // 장전: 탄창 쪽으로 팔을 든다
             float lDepth = _ability == Ability.Shotgun ? cfg.PCGripDepth.Value : cfg.PArmGripDepth.Value;
-            var lArmPos = gripRelW + lArmRot * Vector3.down * (lDepth * lArmWorld); // 팔 중심은 손에서 depth만큼 아래
+            var lArmPos = leftGripCam + lArmRot * Vector3.down * (lDepth * lArmWorld); // 팔 중심은 손에서 depth만큼 아래
             var punchPos = lArmPos; var punchRot = lArmRot;
             if (pk > 0f)
             {
@@ -1219,7 +1219,7 @@ class RobloxRifle : MonoBehaviour
                     ? finalRot * Quaternion.Euler(cfg.PCRightArmPitch.Value, cfg.PCRightArmYaw.Value, cfg.PArmRoll.Value)
                     : finalRot * Quaternion.Euler(cfg.PArmPitch.Value, cfg.PArmYaw.Value, cfg.PArmRoll.Value);
                 float gDepth = _ability == Ability.Shotgun ? cfg.PCGripDepth.Value : cfg.PArmGripDepth.Value;
-                var armPos = gripWorld + armRot * Vector3.down * (gDepth * worldPerStud);
+                var armPos = gripCam + armRot * Vector3.down * (gDepth * worldPerStud);
                 ViewAnim.PlaceArmByHand(_armObj.transform, cam, armPos, armRot, _armHalfLen * worldPerStud, worldPerStud);
             }
         }
@@ -1298,7 +1298,7 @@ class RobloxRifle : MonoBehaviour
         switch (_ability)
         {
             case Ability.Shotgun:
-                var sb = new System.Text.StringBuilder(_charge >= 3 ? "OVERPUMP [" : "PUMP [");
+                var sb = new StringBuilder(_charge >= 3 ? "OVERPUMP [" : "PUMP [");
                 for (int i = 0; i < 3; i++) sb.Append(i < _charge ? '#' : '-');
                 return sb.Append(']').ToString();
             case Ability.Pump:
