@@ -262,18 +262,18 @@ namespace GalvaDex.RobloxMode
             var plugin = Plugin.Instance;
             // The ground-check position is read before Stop. Without a ground check, it falls back
             // to one unit below the player.
-            var onPos = _nm.gc != null ? _nm.gc.transform.position : _nm.transform.position + Vector3.down;
+            var landPos = _nm.gc != null ? _nm.gc.transform.position : _nm.transform.position + Vector3.down;
             Stop();
             if (_nm.rb != null) // 감속 착지 (죽지 않게)
                 _nm.rb.velocity = new Vector3(_nm.rb.velocity.x * 0.2f, 0f, _nm.rb.velocity.z * 0.2f);
             if (!grounded) return;
             float r = plugin.JetSlamRadius.Value;
-            int hit = RobloxMelee.HitSphere(onPos + Vector3.up * 0.5f, r, plugin.JetSlamDamage.Value,
+            int hit = RobloxMelee.HitSphere(landPos + Vector3.up * 0.5f, r, plugin.JetSlamDamage.Value,
                 Vector3.up * plugin.JetSlamForce.Value, "heavypunch", null);
             int broke = 0;
             // Breakables are only hit within 60% of the damage radius. The query covers all layers
             // including triggers, and finds Breakable on the collider or any parent.
-            foreach (var c in Physics.OverlapSphere(onPos, r * 0.6f, ~0, QueryTriggerInteraction.Collide))
+            foreach (var c in Physics.OverlapSphere(landPos, r * 0.6f, ~0, QueryTriggerInteraction.Collide))
             {
                 var b = c != null ? (c.GetComponent<Breakable>() ?? c.GetComponentInParent<Breakable>()) : null;
                 if (b != null && !b.broken && !b.unbreakable && !b.precisionOnly && !b.specialCaseOnly)
@@ -284,12 +284,12 @@ namespace GalvaDex.RobloxMode
                     broke++;
                 }
             }
-            ShockwaveRing.Spawn(onPos + Vector3.up * 0.05f, r, JetpackArm.SourceMat,
+            ShockwaveRing.Spawn(landPos + Vector3.up * 0.05f, r, JetpackArm.SourceMat,
                 new Color(1f, 0.5f, 0.1f, 1f));
             var cc = MonoSingleton<CameraController>.Instance;
             if (cc != null) cc.CameraShake(1.3f);
             PlaySound("slam", 0.9f);
-            Plugin.Log.LogInfo($"제트팩 내리꽂기 착지: hit={hit}, broke={broke}, radius={r}, point={onPos}");
+            Plugin.Log.LogInfo($"제트팩 내리꽂기 착지: hit={hit}, broke={broke}, radius={r}, point={landPos}");
         }
 
         private void Stop()
@@ -304,7 +304,7 @@ namespace GalvaDex.RobloxMode
     }
 
     [HarmonyPatch(typeof(Punch), "BlastCheck")]
-    internal static class PunchBlastCheckPatch
+    internal static class JetpackBlastCheckPatch
     {
         private static bool Prefix(Punch __instance)
         {

@@ -114,18 +114,18 @@ namespace GalvaDex.RobloxMode
                 // Grip x is the mean x of the vertices in the lowest 5% of the height. For size.y
                 // 2 that band is 0.1 tall. With no vertices there it falls back to 0.
                 foreach (Vector3 v in verts) if (v.y <= loY + size.y * 0.05f) { sum += v.x; cnt++; }
-                float loX = cnt > 0 ? sum / cnt : 0f;
+                float gripX = cnt > 0 ? sum / cnt : 0f;
                 bool flip = p.Boss14RocketFlip.Value;
                 if (flip)  // 모델 전체를 y축으로 180도 뒤집음
                 {
                     // Rotating 180° about y negates x, so the grip x is mirrored to match.
-                    loX = -loX;
+                    gripX = -gripX;
                     foreach (Transform ch in model.transform) ch.localPosition = Quaternion.Euler(0f, 180f, 0f) * ch.localPosition;
                     // This overwrites each part's rotation rather than composing with it.
                     foreach (Transform ch in model.transform) ch.localRotation = Quaternion.Euler(0f, 180f, 0f);
                 }
                 // Example: size (4, 1, 1) gives a grip y of -0.2 and a muzzle at (2, 0.05, 0).
-                grip = new Vector3(loX, -size.y * 0.2f, 0f);
+                grip = new Vector3(gripX, -size.y * 0.2f, 0f);
                 muzzle = new Vector3(size.x * 0.5f, size.y * 0.05f, 0f);
                 Plugin.Log.LogInfo("로켓런처 팔 모델: size=" + size + ", grip=" + grip + ", flip=" + flip + ", scale=" + S);
             }
@@ -142,12 +142,12 @@ namespace GalvaDex.RobloxMode
             }
 
             // 손잡이(grip)가 손 위치에 오도록 모델을 배치
-            Vector3 handDirOff = new Vector3(0f, -0.85f, 0.75f);  // 손잡이가 놓일 손 위치
+            Vector3 handPos = new Vector3(0f, -0.85f, 0.75f);  // 손잡이가 놓일 손 위치
             model.transform.localRotation = q;
             model.transform.localScale = Vector3.one * S;
             // Scale is applied before rotation, so q * (grip * S) is where the grip lands.
-            // Subtracting it puts the grip exactly on handDirOff.
-            model.transform.localPosition = handDirOff - q * (grip * S);
+            // Subtracting it puts the grip exactly on handPos.
+            model.transform.localPosition = handPos - q * (grip * S);
             GameObject mz = new GameObject("RocketMuzzle");
             mz.layer = layer;
             mz.transform.SetParent(model.transform, false);
@@ -205,8 +205,8 @@ namespace GalvaDex.RobloxMode
         {
             // Presses during cooldown or during an aim are dropped.
             if (Time.time < _nextFire || _aimStart >= 0f) return;
-            NewMovement nm0 = MonoSingleton<NewMovement>.Instance;
-            if (nm0 == null || nm0.dead) return;  // 죽은 플레이어는 로켓 안 나감
+            NewMovement nm = MonoSingleton<NewMovement>.Instance;
+            if (nm == null || nm.dead) return;  // 죽은 플레이어는 로켓 안 나감
             _pending = true;
             _pendingTime = Time.time;
         }
@@ -340,8 +340,8 @@ namespace GalvaDex.RobloxMode
             // 카메라 정면으로 레이(트리거 제외) → 맞은 지점을 목표로, 안 맞으면 사거리(200m) 지점
             Vector3 targetP = cam.position + cam.forward * 200f;
             // The ray ignores triggers. With no hit, the target is the point 200 units ahead.
-            if (Physics.Raycast(cam.position, cam.forward, out RaycastHit crh, 200f, LayerMaskDefaults.Get(LMD.EnemiesAndEnvironment), QueryTriggerInteraction.Ignore))
-                targetP = crh.point;
+            if (Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 200f, LayerMaskDefaults.Get(LMD.EnemiesAndEnvironment), QueryTriggerInteraction.Ignore))
+                targetP = hit.point;
             Vector3 origin = _muzzle != null ? _muzzle.position : cam.position + cam.forward;
             // 포구가 카메라 뒤쪽이거나, 카메라↔포구 사이가 벽에 막히면 카메라 앞에서 발사
             if (Vector3.Dot(origin - cam.position, cam.forward) < 0.3f ||
@@ -368,8 +368,7 @@ namespace GalvaDex.RobloxMode
             PlaySound("boost", 0.6f);
             Kick(0.6f);
             CameraController cc = MonoSingleton<CameraController>.Instance;
-            // The shake strength reuses AimReturn, 0.35.
-            if (cc != null) cc.CameraShake(AimReturn);
+            if (cc != null) cc.CameraShake(0.35f);
         }
 
         // Punch.BlastCheck Prefix 에서 호출 — 길게 누르는 중이면 이번 발사 자체를 중단하고
@@ -394,27 +393,26 @@ namespace GalvaDex.RobloxMode
             // Looking straight up or down leaves no horizontal forward, so the launch is purely
             // vertical.
             fwdH = fwdH.sqrMagnitude > 0.0001f ? fwdH.normalized : Vector3.zero;
-            // 폭발은 발밑(그라운드 체크 위치)에서, 플레이어는 위 + AimHold 만큼 앞쪽으로 띄움
-            Vector3 camPos = nm.gc != null ? nm.gc.transform.position : nm.transform.position + Vector3.down;
-            // The direction is (up + 0.25 × forward) normalized, about 14° off vertical. AimHold
-            // is reused here as the forward tilt.
-            nm.Launch((Vector3.up + fwdH * AimHold).normalized, p.RocketArmJumpSpeed.Value, true);  // 로켓 점프 상승 유지
+            // 폭발은 발밑(그라운드 체크 위치)에서, 플레이어는 위 + 0.25 만큼 앞쪽으로 띄움
+            Vector3 blastPos = nm.gc != null ? nm.gc.transform.position : nm.transform.position + Vector3.down;
+            // The direction is (up + 0.25 × forward) normalized, about 14° off vertical.
+            nm.Launch((Vector3.up + fwdH * 0.25f).normalized, p.RocketArmJumpSpeed.Value, true);  // 로켓 점프 상승 유지
             if (_explosionPrefab != null)
             {
-                GameObject ex = UnityEngine.Object.Instantiate(_explosionPrefab, camPos, Quaternion.identity);
+                GameObject ex = UnityEngine.Object.Instantiate(_explosionPrefab, blastPos, Quaternion.identity);
                 // Every Explosion in the spawn is flagged harmless. Hits come from HitSphere below
                 // instead.
                 foreach (Explosion e in ex.GetComponentsInChildren<Explosion>(true)) e.harmless = true;
             }
             float radius = p.RocketArmJumpRadius.Value;
             // Centered 0.5 units above the blast point.
-            int hit = RobloxMelee.HitSphere(camPos + Vector3.up * 0.5f, radius, p.RocketArmJumpDamage.Value,
+            int hit = RobloxMelee.HitSphere(blastPos + Vector3.up * 0.5f, radius, p.RocketArmJumpDamage.Value,
                 Vector3.up * 8000f, "heavypunch");
             // 로켓 점프 폭발이 닿으면 브레이커블 파괴
             int broke = 0;
             // Covers 60% of the hit radius, on all layers and including triggers. Radius 10 gives
             // 6.
-            foreach (Collider col in Physics.OverlapSphere(camPos, radius * 0.6f, ~0, QueryTriggerInteraction.Collide))
+            foreach (Collider col in Physics.OverlapSphere(blastPos, radius * 0.6f, ~0, QueryTriggerInteraction.Collide))
             {
                 // The Breakable may sit on the collider or on a parent.
                 Breakable br = col != null ? col.GetComponent<Breakable>() ?? col.GetComponentInParent<Breakable>() : null;

@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 
 namespace GalvaDex.RobloxMode
 {
-    // ⑦ 코일 레일캐논 — 3종. 레일캐논 학습 후 활성화 (Plugin.OnWeaponEnabled).
+    // 코일 레일캐논 — 3종. 레일캐논 학습 후 활성화 (Plugin.OnWeaponEnabled).
     internal class RobloxCoil : MonoBehaviour
     {
         /// <summary>
@@ -210,7 +210,7 @@ namespace GalvaDex.RobloxMode
             return 0f;
         }
 
-        // ⑮⑯ 발사 훅 (Railcannon.Shoot postfix)
+        // 발사 훅 (Railcannon.Shoot postfix)
         internal void OnShoot()
         {
             // Set before the early return, so the punch and the spring kick still play when the
@@ -344,7 +344,7 @@ namespace GalvaDex.RobloxMode
             fx._color = color;
             fx._start = Time.time;
             fx._life = kind == Kind.Electric ? 0.30f : 0.35f;
-            int count = kind == Kind.Electric ? 3 : 3;
+            int count = 3;
             // Electric lines get 24 points. Speed lines get 2, which Update relies on by setting
             // only points 0 and 1.
             for (int i = 0; i < count; i++) fx._lines.Add(fx.NewLine(layer, kind == Kind.Electric ? 24 : 2));
@@ -445,7 +445,7 @@ namespace GalvaDex.RobloxMode
         private readonly System.Collections.Generic.List<LineRenderer> _lines = new System.Collections.Generic.List<LineRenderer>();
     }
 
-    // ⑯ 그래비티 코일: 못질된 피격자를 2초간 띄운다 → 낙하 누적 위치에너지 대미지
+    // 그래비티 코일: 못질된 피격자를 2초간 띄운다 → 낙하 누적 위치에너지 대미지
     internal class GravityFloat : MonoBehaviour
     {
         /// <summary>
