@@ -20,7 +20,7 @@ namespace GalvaDex.RobloxMode
 
         private V2 _v2;
         private Rigidbody _rb;
-        private Enemy _mac;
+        private Enemy _enemy;
         private EnemyIdentifier _eid;
         private HostHider _hider;
         private bool _ready;
@@ -129,7 +129,7 @@ namespace GalvaDex.RobloxMode
                 if (_eid != null && _eid.dead) { return false; } // 진짜 처치는 원작 V2 가 맡는다
                 // Knockout hand-off applies only in the first phase and only when a knockout
                 // threshold is set (nonzero).
-                if (_v2.firstPhase && _v2.knockOutHealth != 0f && _mac != null && _mac.health <= _v2.knockOutHealth) { return false; }
+                if (_v2.firstPhase && _v2.knockOutHealth != 0f && _enemy != null && _enemy.health <= _v2.knockOutHealth) { return false; }
                 return true;
             }
         }
@@ -140,7 +140,7 @@ namespace GalvaDex.RobloxMode
         {
             _v2 = v2;
             _rb = v2.GetComponent<Rigidbody>();
-            _mac = v2.GetComponent<Enemy>();
+            _enemy = v2.GetComponent<Enemy>();
             _eid = v2.GetComponent<EnemyIdentifier>();
             // If the field can't be read, difficulty stays at 2 (multiplier 1.0).
             try { _difficulty = DifficultyRef(v2); } catch { _difficulty = 2; }
@@ -148,7 +148,7 @@ namespace GalvaDex.RobloxMode
 
             // 발 위치·크기 (콜라이더 밑면 기준)
             float feetY = -1.5f, height = 3f;
-            Renderer rendY = v2.smr;
+            Renderer bodyRenderer = v2.smr;
             Collider col = v2.GetComponent<Collider>();
             if (col != null)
             {
@@ -157,17 +157,17 @@ namespace GalvaDex.RobloxMode
                 // the renderer bounds.
                 feetY = col.bounds.min.y - v2.transform.position.y;
             }
-            else if (rendY != null)
+            else if (bodyRenderer != null)
             {
-                height = rendY.bounds.size.y;
-                feetY = rendY.bounds.min.y - v2.transform.position.y;
+                height = bodyRenderer.bounds.size.y;
+                feetY = bodyRenderer.bounds.min.y - v2.transform.position.y;
             }
             // Example: a 10-unit collider is clamped to 6 before the config scale multiplies it.
             height = Mathf.Clamp(height, 1.5f, 6f); // 원작 경계가 크게 잡혀 있어도 보스 크기는 이 범위로
             height *= Plugin.Instance.Boss14Scale.Value;
 
-            Material refMat = rendY != null ? rendY.sharedMaterial : null;
-            int layer = rendY != null ? rendY.gameObject.layer : v2.gameObject.layer;
+            Material refMat = bodyRenderer != null ? bodyRenderer.sharedMaterial : null;
+            int layer = bodyRenderer != null ? bodyRenderer.gameObject.layer : v2.gameObject.layer;
 
             // 로블록스 외형: 사용자 모델, 없으면 블록 임시 모델
             GameObject holder = new GameObject("RobloxBoss14");
@@ -199,7 +199,7 @@ namespace GalvaDex.RobloxMode
             _initTime = Time.time;
             _nextAttack = Time.time + 1.5f;
             Plugin.Log.LogInfo($"[Boss14] 1-4 보스 교체: 모델={(userModel ? "사용자 OBJ" : "블록 임시")}, 높이={height:F2} (feet {feetY:F2}), scale={_scale:F3}, " +
-                               $"health={(_mac != null ? _mac.health : -1f)}, knockOutHealth={v2.knockOutHealth}, firstPhase={v2.firstPhase}, " +
+                               $"health={(_enemy != null ? _enemy.health : -1f)}, knockOutHealth={v2.knockOutHealth}, firstPhase={v2.firstPhase}, " +
                                $"movementSpeed={v2.movementSpeed}, difficulty={_difficulty}, bullet={(_bulletPrefab != null ? _bulletPrefab.name : "null")}, " +
                                $"rocket={(_rocketPrefab != null ? _rocketPrefab.name : "null")}, parryFlash={_parryFlashPrefab != null}, " +
                                $"escapeTarget={(v2.escapeTarget != null ? v2.escapeTarget.name : "null")}, spawnOnDeath={(v2.spawnOnDeath != null ? v2.spawnOnDeath.name : "null")}");
@@ -357,9 +357,9 @@ namespace GalvaDex.RobloxMode
             List<AvatarAssets.Part> rest = new List<AvatarAssets.Part>(parts);
 
             // 몸통 = (2,2,1), 팔/다리 = (1,2,1) 에 크기가 가장 가까운 파트
-            rest.Sort((p, q) => ad(p, new Vector3(2f, 2f, 1f)).CompareTo(ad(q, new Vector3(2f, 2f, 1f))));
+            rest.Sort((p, q) => SizeMismatch(p, new Vector3(2f, 2f, 1f)).CompareTo(SizeMismatch(q, new Vector3(2f, 2f, 1f))));
             AvatarAssets.Part tor = rest[0]; rest.RemoveAt(0);
-            rest.Sort((p, q) => ad(p, new Vector3(1f, 2f, 1f)).CompareTo(ad(q, new Vector3(1f, 2f, 1f))));
+            rest.Sort((p, q) => SizeMismatch(p, new Vector3(1f, 2f, 1f)).CompareTo(SizeMismatch(q, new Vector3(1f, 2f, 1f))));
             // Needs at least 5 parts left after the torso. The 6-part minimum above guarantees
             // that and leaves at least one head candidate.
             List<AvatarAssets.Part> limbs = rest.GetRange(0, 4); rest.RemoveRange(0, 4);
@@ -378,7 +378,7 @@ namespace GalvaDex.RobloxMode
             foreach (AvatarAssets.Part p in rest)
             {
                 if (p.OriginalCenter.y < headMinY) { continue; }
-                float score = ad(p, new Vector3(1.2f, 1.2f, 1.2f))
+                float score = SizeMismatch(p, new Vector3(1.2f, 1.2f, 1.2f))
                             + new Vector2(p.OriginalCenter.x - tor.OriginalCenter.x, p.OriginalCenter.z - tor.OriginalCenter.z).magnitude;
                 if (score < bestCost) { bestCost = score; head = p; }
             }
@@ -413,7 +413,7 @@ namespace GalvaDex.RobloxMode
             };
 
             // 나머지(장식) 파트는 중심이 가장 가까운 소켓 파트에 단다
-            List<string> warnings = new List<string>();
+            List<string> decorations = new List<string>();
             foreach (AvatarAssets.Part p in parts)
             {
                 if (!sockets.TryGetValue(p, out Transform bone))
@@ -427,7 +427,7 @@ namespace GalvaDex.RobloxMode
                         float dd = (kv.Key.OriginalCenter - p.OriginalCenter).sqrMagnitude;
                         if (dd < best) { best = dd; bone = kv.Value; }
                     }
-                    warnings.Add(p.Name + "→" + bone.name);
+                    decorations.Add(p.Name + "→" + bone.name);
                 }
                 Material m = ViewAnim.MakeMaterial(src, p.Texture, p.Tint, "Boss14_" + p.Name);
                 GameObject go = ViewAnim.MakeMeshObject(p.Name, bone, layer, p.Mesh, m);
@@ -442,7 +442,7 @@ namespace GalvaDex.RobloxMode
             _handOffset = new Vector3(0f, -(rArm.Size.y - rArm.Size.x * 0.5f), 0f); // 팔 소켓에서 손 끝
             _armWidth = Mathf.Max(0.3f, rArm.Size.x);
             Plugin.Log.LogInfo($"[Boss14] 사용자 모델 부위: 머리={head.Name}, 몸통={tor.Name}, 왼팔={lArm.Name}, 오른팔={rArm.Name}, 왼다리={lLeg.Name}, 오른다리={rLeg.Name}, " +
-                               $"장식=[{string.Join(", ", warnings)}], 전체 높이={max.y:F2} stud, 파트 {parts.Count}개");
+                               $"장식=[{string.Join(", ", decorations)}], 전체 높이={max.y:F2} stud, 파트 {parts.Count}개");
             return true;
         }
 
@@ -454,7 +454,7 @@ namespace GalvaDex.RobloxMode
             return p;
         }
 
-        internal static float ad(AvatarAssets.Part p, Vector3 want)
+        internal static float SizeMismatch(AvatarAssets.Part p, Vector3 want)
         {
             Vector3 s = p.Size;
             return Mathf.Abs(s.x - want.x) + Mathf.Abs(s.y - want.y) + Mathf.Abs(s.z - want.z);
@@ -506,14 +506,14 @@ namespace GalvaDex.RobloxMode
             return go;
         }
 
-        /// <summary>무기 모델을 불러와 손잡이를 손 끝에 맞춰 팔에 붙인다.
-        /// kind: 0=피스톨, 1=로켓 발사기, 2=검.</summary>
         private static readonly Quaternion GunToArm = Quaternion.LookRotation(new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 1f));
         /// <summary>
         /// A half-turn about x sends the sword's +y to arm −y and its +z to arm −z.
         /// </summary>
         private static readonly Quaternion SwordToArm = Quaternion.Euler(180f, 0f, 0f);
 
+        /// <summary>무기 모델을 불러와 손잡이를 손 끝에 맞춰 팔에 붙인다.
+        /// kind: 0=피스톨, 1=로켓 발사기, 2=검.</summary>
         private GameObject LoadWeapon(string folder, string name, Transform arm, Material src, int layer, int kind, out Transform tip)
         {
             tip = null;
@@ -561,15 +561,15 @@ namespace GalvaDex.RobloxMode
                 {
                     // 피스톨: 양 끝(x)에서 아래로 더 내려간 쪽을 손잡이로 보고, +x 쪽이면 뒤집는다.
                     float backband = size.x * 0.2f;
-                    float topOfMin = float.MaxValue, topOfMax = float.MaxValue;
+                    float bottomAtMinX = float.MaxValue, bottomAtMaxX = float.MaxValue;
                     foreach (Vector3 v in all)
                     {
-                        if (v.x <= -size.x * 0.5f + backband) { topOfMin = Mathf.Min(topOfMin, v.y); }
-                        if (v.x >= size.x * 0.5f - backband) { topOfMax = Mathf.Min(topOfMax, v.y); }
+                        if (v.x <= -size.x * 0.5f + backband) { bottomAtMinX = Mathf.Min(bottomAtMinX, v.y); }
+                        if (v.x >= size.x * 0.5f - backband) { bottomAtMaxX = Mathf.Min(bottomAtMaxX, v.y); }
                     }
                     // The end whose lowest vertex is more than 10% of the height below the other
                     // end is the grip. If that end is +x, the frame turns 180° about y.
-                    flipped = topOfMax < topOfMin - size.y * 0.1f;
+                    flipped = bottomAtMaxX < bottomAtMinX - size.y * 0.1f;
                     grip = new Vector3(-size.x * 0.38f, -size.y * 0.15f, 0f);
                 }
                 else
@@ -653,12 +653,12 @@ namespace GalvaDex.RobloxMode
         {
             ClearAttackFx();
             // The original V2 code should not inherit an open parry window from this class.
-            if (_mac != null) { _mac.parryable = false; }
+            if (_enemy != null) { _enemy.parryable = false; }
             if (_parryFlash != null) { Destroy(_parryFlash); }
             _state = State.Move;
             ShowWeapon(0);
             Plugin.Log.LogInfo($"[Boss14] 원작 V2 코드로 넘김 (active={_v2.active}, escaping={EscapingRef(_v2)}, dead={DeadRef(_v2)}, " +
-                               $"health={(_mac != null ? _mac.health : -1f)})");
+                               $"health={(_enemy != null ? _enemy.health : -1f)})");
         }
 
         // -------------------------------------------------------- 전투
@@ -1039,8 +1039,8 @@ namespace GalvaDex.RobloxMode
         /// <summary>패리 가능 윈도우를 연다 — Enemy.parryable 을 켜고 머리 위와 칼끝에 패리 표시를 띄운다.</summary>
         private void StartParryable()
         {
-            if (_mac == null) { return; }
-            _mac.parryable = true;
+            if (_enemy == null) { return; }
+            _enemy.parryable = true;
             _parryArmed = true;
             if (_parryFlashPrefab != null && _neck != null)
             {
@@ -1055,7 +1055,7 @@ namespace GalvaDex.RobloxMode
 
         private void StopParryable()
         {
-            if (_mac != null) { _mac.parryable = false; }
+            if (_enemy != null) { _enemy.parryable = false; }
             _parryArmed = false;
         }
 
@@ -1065,7 +1065,7 @@ namespace GalvaDex.RobloxMode
             // Inside this class only StopParryable (which also disarms) and OnReleased (which
             // leaves the slash states) clear parryable. So a false value while still armed means
             // it was cleared elsewhere, and that is treated as a parry.
-            if (!_parryArmed || _mac == null || _mac.parryable) { return false; }
+            if (!_parryArmed || _enemy == null || _enemy.parryable) { return false; }
             _parryArmed = false;
             SetState(State.Stunned);
             ClearAttackFx();
@@ -1107,13 +1107,13 @@ namespace GalvaDex.RobloxMode
             // The recoil kick set by each shot fades from 1 to 0 in 1/6 s.
             _kick = Mathf.MoveTowards(_kick, 0f, dt * 6f);
 
-            Vector3 muzzle = PlayerHead;
+            Vector3 aimTarget = PlayerHead;
             Vector3 from = _rSh != null ? _rSh.position : transform.position;
-            Vector3 d = muzzle - from;
+            Vector3 d = aimTarget - from;
             float aimPitch = Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
 
             bool live = Controlling;
-            int poseType = live ? (int)_state : 0;
+            int poseType = live ? (int)_state : (int)State.Move;
             float poseT = live ? InState : 0f;
             // 인트로: 땅에 닿기 전엔 낙하 자세(10), 닿은 뒤엔 착지 자세(11)
             if (!live && _v2.inIntro)
@@ -1140,16 +1140,16 @@ namespace GalvaDex.RobloxMode
             }
 
             // 자세별 보간 속도
-            float fwd;
+            float poseRate;
             switch (poseType)
             {
-                case BossPose.IntroDraw: fwd = 22f; break; // 착지
-                case 7:  fwd = 40f; break; // Slash
-                default: fwd = 16f; break;
+                case BossPose.IntroDraw: poseRate = 22f; break; // 착지
+                case (int)State.Slash: poseRate = 40f; break;
+                default: poseRate = 16f; break;
             }
             // Frame-rate independent easing. Example: rate 16 at 1/60 s gives 1 − e^(−0.267) ≈
             // 0.23 per frame. Legs use 30 for a faster follow.
-            float rate = 1f - Mathf.Exp(-fwd * dt);
+            float rate = 1f - Mathf.Exp(-poseRate * dt);
             _cHip = Vector3.Lerp(_cHip, target.Hip, rate);
             _cNeck = Vector3.Lerp(_cNeck, target.Neck, rate);
             _cLSh = Vector3.Lerp(_cLSh, target.LSh, rate);
@@ -1182,7 +1182,7 @@ namespace GalvaDex.RobloxMode
         private void OnDestroy()
         {
             // Parryable is cleared only while the window is armed.
-            if (_mac != null && _parryArmed) { _mac.parryable = false; }
+            if (_enemy != null && _parryArmed) { _enemy.parryable = false; }
         }
     }
 }

@@ -188,7 +188,7 @@ namespace GalvaDex.RobloxMode
         internal static readonly Pose SwordIdle = new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f);
         internal static readonly Key[] SwordSlashA =
         {
-            new Key(0f, new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f)),
+            new Key(0f, SwordIdle),
             new Key(0.12f, new Pose(0.35f, -0.13f, 0.63f, -131f, 1f, 0f, 29f, 31f)),
             new Key(0.22f, new Pose(0.38f, -0.08f, 0.6f, -135f, 4f, 0f, 25f, 36f)),
             new Key(0.30f, new Pose(0.22f, -0.18f, 0.82f, -121f, -9f, 0f, 81f, -32f)),
@@ -196,11 +196,11 @@ namespace GalvaDex.RobloxMode
             new Key(0.48f, new Pose(0f, -0.38f, 0.74f, -109f, -25f, 0f, 37f, -158f)),
             new Key(0.60f, new Pose(0.02f, -0.37f, 0.72f, -111f, -25f, 0f, 36f, -163f)),
             new Key(0.82f, new Pose(0.18f, -0.32f, 0.7f, -116f, -13f, 0f, 69f, -24f)),
-            new Key(1.00f, new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f))
+            new Key(1.00f, SwordIdle)
         };
         internal static readonly Key[] SwordSlashB =
         {
-            new Key(0f, new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f)),
+            new Key(0f, SwordIdle),
             new Key(0.14f, new Pose(0.06f, -0.34f, 0.64f, -115f, -24f, 0f, 137f, 36f)),
             new Key(0.22f, new Pose(0.04f, -0.36f, 0.62f, -114f, -27f, 0f, 141f, 38f)),
             new Key(0.30f, new Pose(0.18f, -0.22f, 0.84f, -118f, -11f, 0f, 74f, 66f)),
@@ -208,16 +208,16 @@ namespace GalvaDex.RobloxMode
             new Key(0.48f, new Pose(0.42f, -0.05f, 0.70f, -132f, 7f, 0f, 22f, 43f)),
             new Key(0.60f, new Pose(0.41f, -0.07f, 0.69f, -131f, 6f, 0f, 25f, 40f)),
             new Key(0.82f, new Pose(0.34f, -0.22f, 0.68f, -124f, 0f, 0f, 58f, 11f)),
-            new Key(1.00f, new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f))
+            new Key(1.00f, SwordIdle)
         };
         internal static readonly Key[] SwordLungeKeys =
         {
-            new Key(0f, new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f)),
+            new Key(0f, SwordIdle),
             new Key(0.12f, new Pose(0.32f, -0.27f, 0.56f, -126f, -2f, 0f, 86f, 46f)),
             new Key(0.30f, new Pose(0.19f, -0.27f, 1.16f, -109f, -7f, 0f, 122f, 105f)),
             new Key(0.55f, new Pose(0.20f, -0.28f, 1.13f, -109f, -7f, 0f, 121f, 107f)),
             new Key(0.80f, new Pose(0.25f, -0.3f, 0.86f, -113f, -6f, 0f, 60f, -42f)),
-            new Key(1.00f, new Pose(0.28f, -0.3f, 0.68f, -119f, -5f, 0f, 56f, -19f))
+            new Key(1.00f, SwordIdle)
         };
         internal static readonly Pose SwordLunge = new Pose(0.19f, -0.27f, 1.16f, -109f, -7f, 0f, 58f, -75f);
 
@@ -230,26 +230,26 @@ namespace GalvaDex.RobloxMode
         internal static readonly Pose HammerStrike = new Pose(0.18f, -0.46f, 0.86f, -103f, -11f, 0f, 131f, 12f);
         internal static readonly Key[] HammerSmash =
         {
-            new Key(0f, new Pose(0.4f, -0.5f, 0.68f, -104f, 5f, 0f, 57f, -1f)),
+            new Key(0f, HammerIdle),
             new Key(0.08f, new Pose(0.42f, -0.56f, 0.64f, -99f, 7f, 0f, 61f, -0f)),
-            new Key(0.30f, new Pose(0.46f, -0.16f, 0.62f, -129f, 11f, 0f, 72f, 50f)),
+            new Key(0.30f, HammerRaised),
             new Key(0.40f, new Pose(0.47f, -0.13f, 0.6f, -132f, 13f, 0f, 72f, 43f)),
             new Key(0.47f, new Pose(0.36f, -0.18f, 0.76f, -123f, 2f, 0f, 88f, 71f)),
-            new Key(0.53f, new Pose(0.18f, -0.46f, 0.86f, -103f, -11f, 0f, 131f, 12f)),
+            new Key(0.53f, HammerStrike),
             new Key(0.60f, new Pose(0.2f, -0.4f, 0.84f, -107f, -10f, 0f, 125f, 15f)),
             new Key(0.72f, new Pose(0.21f, -0.45f, 0.85f, -104f, -9f, 0f, 129f, 15f)),
             new Key(0.87f, new Pose(0.32f, -0.47f, 0.75f, -105f, -2f, 0f, 78f, -7f)),
-            new Key(1.00f, new Pose(0.4f, -0.5f, 0.68f, -104f, 5f, 0f, 57f, -1f))
+            new Key(1.00f, HammerIdle)
         };
         internal static readonly Key[] HammerRelease =
         {
-            new Key(0f, new Pose(0.46f, -0.16f, 0.62f, -129f, 11f, 0f, 72f, 50f)),
+            new Key(0f, HammerRaised),
             new Key(0.12f, new Pose(0.36f, -0.18f, 0.76f, -123f, 2f, 0f, 88f, 71f)),
-            new Key(0.20f, new Pose(0.18f, -0.46f, 0.86f, -103f, -11f, 0f, 131f, 12f)),
+            new Key(0.20f, HammerStrike),
             new Key(0.30f, new Pose(0.2f, -0.39f, 0.84f, -108f, -10f, 0f, 124f, 15f)),
             new Key(0.45f, new Pose(0.21f, -0.45f, 0.85f, -104f, -9f, 0f, 129f, 15f)),
             new Key(0.78f, new Pose(0.32f, -0.47f, 0.75f, -105f, -2f, 0f, 78f, -7f)),
-            new Key(1.00f, new Pose(0.4f, -0.5f, 0.68f, -104f, 5f, 0f, 57f, -1f))
+            new Key(1.00f, HammerIdle)
         };
 
         internal static readonly Pose FistIdle = new Pose(0.24f, -0.28f, 0.62f, -118f, -22f, 0f, 0f, 0f);
@@ -389,8 +389,7 @@ namespace GalvaDex.RobloxMode
             _sourceMat = mat;
             _layer = layer;
 
-            var canvases = host.GetComponentsInChildren<Canvas>(true);
-            _hiddenCanvases.AddRange(canvases);
+            _hiddenCanvases.AddRange(host.GetComponentsInChildren<Canvas>(true));
 
             _root = new GameObject("RobloxMelee_" + variantKey);
             _root.layer = layer;
@@ -445,8 +444,7 @@ namespace GalvaDex.RobloxMode
                     // Puts the configured grip point of the model at the holder origin. Example:
                     // grip (0, 0, 1) with no rotation and scale 2 gives localPosition (0, 0, -2).
                     model.transform.localPosition = -(Quaternion.Euler(rot) * grip) * scale;
-                    Vector3 center;
-                    weaponAssets.GetCombinedBounds(out center, out Vector3 size);
+                    weaponAssets.GetCombinedBounds(out _, out Vector3 size);
                     // The tip sits at 80% of the model's largest scaled side: a largest side of 5
                     // at scale 0.5 gives 2.
                     bladeLength = Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * scale * 0.8f;
@@ -862,13 +860,13 @@ namespace GalvaDex.RobloxMode
                         // Charge 0 deals FHeavyDamageMin with force 3000; full charge deals
                         // FHeavyDamageMax with 12000.
                         float dmg = Mathf.Lerp(p.FHeavyDamageMin.Value, p.FHeavyDamageMax.Value, _releaseCharge);
-                        float r2 = p.FReach.Value + 0.3f, rad = p.FRadius.Value * 1.2f;
-                        int h = HitArea(r2, rad, dmg, Mathf.Lerp(3000f, 12000f, _releaseCharge), p.FHitter.Value, null);
+                        float reach = p.FReach.Value + 0.3f, radius = p.FRadius.Value * 1.2f;
+                        int h = HitArea(reach, radius, dmg, Mathf.Lerp(3000f, 12000f, _releaseCharge), p.FHitter.Value, null);
                         // Broken objects add to the hit count, so a heavy punch that only breaks
                         // something still gets the stronger shake and the hit sound.
-                        if (p.FHeavyBreaks.Value) h += BreakArea(r2, rad, dmg);
+                        if (p.FHeavyBreaks.Value) h += BreakArea(reach, radius, dmg);
                         Shake(h > 0 ? 0.3f + 0.5f * _releaseCharge : 0.15f);
-                        PlayPunchHit(h > 0, r2 + rad);
+                        PlayPunchHit(h > 0, reach + radius);
                     }
                     break;
                 }
@@ -994,8 +992,7 @@ namespace GalvaDex.RobloxMode
 
         void PlaySwing(float pitch)
         {
-            object clip = _nailgun != null ? _nailgun.snapSound : null;
-            PlaySound(clip, 0.5f, pitch * UnityEngine.Random.Range(0.93f, 1.07f));
+            PlaySound(_nailgun != null ? _nailgun.snapSound : null, 0.5f, pitch * UnityEngine.Random.Range(0.93f, 1.07f));
         }
 
         // ---------------- Darkheart sound pack (Weapons/NailGun/Attractor/Sounds/) ----------------
@@ -1037,10 +1034,10 @@ namespace GalvaDex.RobloxMode
             return true;
         }
 
-        /// <summary>Hit clip plus a heal clip when healing (rate-limited so several hits
-        /// don't stack healing sounds at once).</summary>
         float _lastHealSound = -10f;
 
+        /// <summary>Hit clip plus a heal clip when healing (rate-limited so several hits
+        /// don't stack healing sounds at once).</summary>
         void PlayDHHit(bool healed)
         {
             // The heal clip plays only when a custom hit clip exists, and at most once per 0.25 s.
