@@ -1624,7 +1624,7 @@ public class Plugin : BaseUnityPlugin
 		int variation = ng.variation;
 		// Variations outside the table become "Variant<n>". For example, 5 gives
 		// "NailGun/Variant5", a folder name the lookup only finds if such a folder exists.
-		string variantName = ((variation >= 0 && variation < NailgunVariantNames.Length) ? NailgunVariantNames[variation] : ("Variant" + variation));
+		string variantName = VariantName(NailgunVariantNames, variation);
 		string variantKey = NailgunFolder + "/" + variantName;
 		// Variation 2 always receives null assets, whatever its folder contains. No skip marker is
 		// used here, because every nailgun gets a RobloxMelee component whether or not a model
@@ -1650,8 +1650,7 @@ public class Plugin : BaseUnityPlugin
 
 	private static string ShotgunVariantKey(Shotgun sg)
 	{
-		int variation = sg.variation;
-		return ShotgunFolder + "/" + ((variation >= 0 && variation < ShotgunVariantNames.Length) ? ShotgunVariantNames[variation] : ("Variant" + variation));
+		return ShotgunFolder + "/" + VariantName(ShotgunVariantNames, sg.variation);
 	}
 
 	/// <summary>
@@ -1677,8 +1676,7 @@ public class Plugin : BaseUnityPlugin
 		{
 			return RevolverAltFolder + "/" + VariantName(RevolverAltVariantNames, rev.gunVariation);
 		}
-		int gunVariation = rev.gunVariation;
-		return RevolverFolder + "/" + ((gunVariation >= 0 && gunVariation < RevolverVariantNames.Length) ? RevolverVariantNames[gunVariation] : ("Variant" + gunVariation));
+		return RevolverFolder + "/" + VariantName(RevolverVariantNames, rev.gunVariation);
 	}
 
 	/// <summary>
